@@ -1,0 +1,7 @@
+namespace QuadaLix.Kernel;
+
+internal enum VaultKeyPrepareMode
+{
+    UnwrapExisting = 0,
+    CreateAndWrap = 1,
+}

@@ -1,0 +1,9 @@
+using System.Text.Json;
+
+namespace PelriTo.Server.Models.Vault;
+
+public enum VaultTaskStatus
+{
+    Open,
+    Completed
+}

@@ -1,0 +1,8 @@
+namespace PelriTo.Server.Services.Backup;
+
+/// <summary>What one tick did.</summary>
+internal enum DailyAutoBackupOutcome
+{
+    Written,
+    Skipped
+}

@@ -1,0 +1,4 @@
+internal interface IPelriToThemedPage
+{
+    void ApplyTheme(PelriToPalette palette);
+}

@@ -1,0 +1,7 @@
+internal enum PelriToOperationAdmission
+{
+    Accepted,
+    Busy,
+    Cancelled,
+    Disposed
+}

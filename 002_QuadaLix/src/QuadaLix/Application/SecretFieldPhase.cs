@@ -1,0 +1,6 @@
+internal enum SecretFieldPhase
+{
+    Resting,
+    Loaded,
+    Edited
+}
