@@ -58,7 +58,7 @@ internal static class BackupContainerV1
         try
         {
             BackupContainerInfo result;
-            await using (var output = new FileStream(
+            using (var output = new FileStream(
                 temporaryPath,
                 FileMode.CreateNew,
                 FileAccess.Write,
@@ -111,14 +111,14 @@ internal static class BackupContainerV1
         try
         {
             BackupContainerInfo result;
-            await using (var input = new FileStream(
+            using (var input = new FileStream(
                 containerPath,
                 FileMode.Open,
                 FileAccess.Read,
                 FileShare.Read,
                 64 * 1024,
                 FileOptions.Asynchronous | FileOptions.SequentialScan))
-            await using (var output = new FileStream(
+            using (var output = new FileStream(
                 temporaryPath,
                 FileMode.CreateNew,
                 FileAccess.Write,
@@ -153,7 +153,7 @@ internal static class BackupContainerV1
         ArgumentException.ThrowIfNullOrWhiteSpace(containerPath);
         ArgumentNullException.ThrowIfNull(destination);
         ValidatePassphrase(passphrase);
-        await using var input = new FileStream(
+        using var input = new FileStream(
             Path.GetFullPath(containerPath),
             FileMode.Open,
             FileAccess.Read,

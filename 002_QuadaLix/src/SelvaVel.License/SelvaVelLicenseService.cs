@@ -16,9 +16,3 @@ internal enum QuadaLixLicenseMoment
     HotkeyPicker,
     UnlockedOnPurpose
 }
-
-internal interface ISelvaVelLicenseStore
-{
-    string Read(string name);
-    void Write(string name, string value);
-}

@@ -559,14 +559,14 @@ internal sealed class VaultKeyService
         {
             cancellationToken.ThrowIfCancellationRequested();
             var json = JsonSerializer.Serialize(envelope, EnvelopeJsonOptions);
-            await using (var stream = new FileStream(
+            using (var stream = new FileStream(
                 temporaryPath,
                 FileMode.CreateNew,
                 FileAccess.Write,
                 FileShare.None,
                 bufferSize: 4096,
                 FileOptions.WriteThrough))
-            await using (var writer = new StreamWriter(stream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false)))
+            using (var writer = new StreamWriter(stream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false)))
             {
                 await writer.WriteAsync(json.AsMemory(), cancellationToken).ConfigureAwait(false);
                 await writer.FlushAsync(cancellationToken).ConfigureAwait(false);

@@ -418,7 +418,7 @@ internal static class SelvaVelLicenseInfo
                     Y = publicKey[32..].ToArray()
                 }
             };
-            using var ecdsa = ECDsa.Create(parameters);
+            using var ecdsa = new BouncyCastleECDsa(parameters);
             return ecdsa.VerifyHash(hash, signature, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         }
         catch (CryptographicException)

@@ -9,7 +9,7 @@ internal sealed class VaultTaskRepository
 {
     internal async Task<VaultTaskRecord> InsertAsync(SqliteConnection connection, SqliteTransaction transaction, string title, string? details, VaultTaskStatus status, DateOnly? dueDate, VaultChangeOrigin origin, CancellationToken cancellationToken)
         {
-            await using SqliteCommand command = connection.CreateCommand();
+            using SqliteCommand command = connection.CreateCommand();
             command.Transaction = transaction;
             command.CommandText = """
             INSERT INTO task(
@@ -29,7 +29,7 @@ internal sealed class VaultTaskRepository
             command.Parameters.AddWithValue("$source", VaultStorageValues.NormalizeSource(origin.Source));
             command.Parameters.AddWithValue("$source_detail", VaultStorageValues.ToDbValue(VaultStorageValues.TrimToNull(origin.Detail)));
 
-            await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
+            using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
             if (!await reader.ReadAsync(cancellationToken))
                 throw new InvalidOperationException("The inserted Task record was not returned.");
             return ReadTask(reader);
@@ -37,7 +37,7 @@ internal sealed class VaultTaskRepository
 
         internal async Task<VaultTaskRecord?> GetAsync(SqliteConnection connection, SqliteTransaction? transaction, long id, CancellationToken cancellationToken)
         {
-            await using SqliteCommand command = connection.CreateCommand();
+            using SqliteCommand command = connection.CreateCommand();
             command.Transaction = transaction;
             command.CommandText = """
             SELECT
@@ -47,7 +47,7 @@ internal sealed class VaultTaskRepository
             WHERE id = $id;
             """;
             command.Parameters.AddWithValue("$id", id);
-            await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
+            using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
             return await reader.ReadAsync(cancellationToken) ? ReadTask(reader) : null;
         }
 
@@ -69,7 +69,7 @@ internal sealed class VaultTaskRepository
             bool includeDeleted,
             CancellationToken cancellationToken)
         {
-            await using SqliteCommand command = connection.CreateCommand();
+            using SqliteCommand command = connection.CreateCommand();
             command.Transaction = transaction;
             command.CommandText = """
             SELECT
@@ -88,7 +88,7 @@ internal sealed class VaultTaskRepository
             command.Parameters.AddWithValue("$include_deleted", includeDeleted ? 1 : 0);
 
             List<VaultTaskRecord> tasks = [];
-            await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
+            using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
             while (await reader.ReadAsync(cancellationToken))
                 tasks.Add(ReadTask(reader));
             return tasks;
@@ -162,12 +162,12 @@ internal sealed class VaultTaskRepository
 
         private static async Task<VaultTaskRecord> MutateAsync(SqliteConnection connection, SqliteTransaction transaction, string sql, long id, Action<SqliteCommand>? configure, CancellationToken cancellationToken)
         {
-            await using SqliteCommand command = connection.CreateCommand();
+            using SqliteCommand command = connection.CreateCommand();
             command.Transaction = transaction;
             command.CommandText = sql;
             command.Parameters.AddWithValue("$id", id);
             configure?.Invoke(command);
-            await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
+            using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
             if (!await reader.ReadAsync(cancellationToken))
                 throw new InvalidOperationException($"Task record {id} disappeared during its transaction.");
             return ReadTask(reader);

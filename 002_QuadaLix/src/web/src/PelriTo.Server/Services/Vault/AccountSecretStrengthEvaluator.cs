@@ -45,7 +45,7 @@ internal static class AccountSecretStrengthEvaluator
     private static AccountSecretStrengthAssessment AssessPassphrase(string value)
     {
         var text = value ?? string.Empty;
-        var words = text.Split([' ', '\t', '\r', '\n', '-', '_'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var words = text.Split([' ', '\t', '\r', '\n', '-', '_'], StringSplitOptions.RemoveEmptyEntries);
         var distinctWords = words.Distinct(StringComparer.OrdinalIgnoreCase).Count();
         var guidance = new List<string>();
         var score = 0;
