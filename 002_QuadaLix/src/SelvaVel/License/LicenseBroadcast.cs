@@ -20,7 +20,15 @@ internal static class LicenseBroadcast
         var major = SelvaVelLicenseInfo.ReadVersionMajor(assembly);
         if (string.IsNullOrEmpty(major))
             return 0;
-        return RegisterWindowMessage(SelvaVelLicenseInfo.BroadcastMessage(major));
+        try
+        {
+            return RegisterWindowMessage(SelvaVelLicenseInfo.BroadcastMessage(major));
+        }
+        catch (TypeLoadException)
+        {
+            // No user32 (Mono): no topic, so nothing is posted or received.
+            return 0;
+        }
     }
 
     /// <summary>Post paid-in-date broadcast to all top-level windows (never SendMessage).</summary>

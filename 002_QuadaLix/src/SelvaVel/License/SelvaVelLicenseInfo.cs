@@ -307,7 +307,14 @@ internal static class SelvaVelLicenseInfo
 
     internal static void OpenBuyPage()
     {
-        Process.Start(new ProcessStartInfo(BuyUrl) { UseShellExecute = true });
+        try
+        {
+            Process.Start(new ProcessStartInfo(BuyUrl) { UseShellExecute = true });
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            // No handler for the page (e.g. no browser under Mono): nothing opens.
+        }
     }
 
     private static bool TryParseInstallerUtc(string? text, out DateTime utc)

@@ -120,4 +120,36 @@ internal sealed class SelvaVelLicenseSession
 
         return true;
     }
+
+    /// <summary>
+    /// Compact and verify a pasted code; only a code that verifies paid is written to the store.
+    /// </summary>
+    internal SelvaVelLicensePasteResult Paste(string? text)
+    {
+        var compact = SelvaVelLicenseInfo.CompactPaste(text);
+        if (compact.Length == 0)
+            return SelvaVelLicensePasteResult.Empty;
+
+        var pasted = SelvaVelLicenseInfo.Verify(compact, _unixNow(), _publicKey, out _);
+        if (pasted is not (SelvaVelLicenseState.PaidInDate or SelvaVelLicenseState.PaidExpired))
+            return SelvaVelLicensePasteResult.Invalid;
+
+        try
+        {
+            _store.Write(SelvaVelLicenseInfo.LicKeyValueName, compact);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        {
+            return SelvaVelLicensePasteResult.SaveFailed;
+        }
+
+        // Saved means the store now reads back a paid code.
+        Refresh();
+        return State switch
+        {
+            SelvaVelLicenseState.PaidInDate => SelvaVelLicensePasteResult.SavedPaidInDate,
+            SelvaVelLicenseState.PaidExpired => SelvaVelLicensePasteResult.SavedPaidExpired,
+            _ => SelvaVelLicensePasteResult.SaveFailed
+        };
+    }
 }
