@@ -549,7 +549,7 @@ public sealed class BackupExportService
     {
         var names = ListMocbackupFileNames(folder);
         var toDelete = DailyAutoBackup.FilesToDelete(names, machineToken, keepCount: 7);
-        for (var i = 0; i < toDelete.Length; i++)
+        for (var i = 0; i < toDelete.Count; i++)
         {
             var path = Path.Combine(folder, toDelete[i]);
             try { File.Delete(path); }

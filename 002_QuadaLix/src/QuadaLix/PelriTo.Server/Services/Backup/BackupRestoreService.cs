@@ -134,7 +134,7 @@ public sealed class BackupRestoreService
                     cancellationToken);
                 portableKey = extraction.PortableVaultKey;
 
-                using (var vaultKey = new VaultKeyMaterial(portableKey.ToArray(), ownsMemory: false))
+                using (var vaultKey = new VaultKeyMaterial(portableKey.ToArray(), created: false))
                     await VaultDatabase.PrepareRestoreCandidateAsync(
                         Path.Combine(stagingRoot, "QuadaLix.vault.db"),
                         vaultKey,
