@@ -16,6 +16,6 @@ public interface IVaultSearchService
 
 internal enum VaultSearchProjectionEnsureResult
 {
-    ExistingTable,
+    AlreadyAligned,
     CreatedAndBackfilled
 }

@@ -22,7 +22,7 @@ public interface IVaultTaskService
         TaskLifecycleCommand command,
         CancellationToken cancellationToken = default);
 
-    Task<VaultTaskRecord> GetAsync(long id, CancellationToken cancellationToken = default);
+    Task<VaultTaskRecord?> GetAsync(long id, CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<VaultTaskRecord>> ListAsync(bool includeDeleted = false, CancellationToken cancellationToken = default);
 

@@ -915,7 +915,7 @@ internal sealed class VaultDatabase : IDisposable
     private static async Task<string> ScalarStringAsync(SqliteConnection connection, string sql,
         CancellationToken cancellationToken)
     {
-        await using SqliteCommand command = connection.CreateCommand();
+        using SqliteCommand command = connection.CreateCommand();
         command.CommandText = sql;
         object? result = await command.ExecuteScalarAsync(cancellationToken);
         return Convert.ToString(result, CultureInfo.InvariantCulture) ?? string.Empty;
@@ -1006,7 +1006,7 @@ SELECT value FROM vault_metadata WHERE name='database_kind';
     {
         string tableParameterList = string.Join(", ",
             RequiredCurrentSchemaAuthoritativeTables.Select((_, index) => $"$table{index}"));
-        await using SqliteCommand command = connection.CreateCommand();
+        using SqliteCommand command = connection.CreateCommand();
         command.CommandText = $"""
 SELECT count(*)
 FROM sqlite_master

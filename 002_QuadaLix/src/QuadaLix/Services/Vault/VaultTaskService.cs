@@ -30,7 +30,7 @@ internal sealed class VaultTaskService(
         var details = VaultStorageValues.PreserveDetailsOrNull(command.Details);
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
 
         var task = await _tasks.InsertAsync(
             connection,
@@ -83,7 +83,7 @@ internal sealed class VaultTaskService(
         var details = VaultStorageValues.PreserveDetailsOrNull(command.Details);
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
 
         var current = await _tasks.GetAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
@@ -191,7 +191,7 @@ internal sealed class VaultTaskService(
         }
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
 
         var current = await _tasks.GetAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
