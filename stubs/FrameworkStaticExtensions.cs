@@ -1,4 +1,4 @@
-// Stand-ins for static members that net48 lacks (DateTime.UnixEpoch, int.Parse over a span):
+// Stand-ins for static members that net48 lacks (DateTime.UnixEpoch, DateTimeOffset.UnixEpoch, int.Parse over a span):
 // each hands on to the framework's own member.
 using System.Globalization;
 
@@ -15,5 +15,13 @@ internal static class FrameworkStaticExtensions
     {
         public static int Parse(ReadOnlySpan<char> s, IFormatProvider? provider) =>
             int.Parse(s.ToString(), NumberStyles.Integer, provider);
+    }
+}
+
+internal static class DateTimeOffsetStaticExtensions
+{
+    extension(DateTimeOffset)
+    {
+        public static DateTimeOffset UnixEpoch => new(DateTime.UnixEpoch);
     }
 }

@@ -236,10 +236,10 @@ public sealed class BackupExportService
         string destinationPath,
         CancellationToken cancellationToken)
     {
-        await using var source = new FileStream(
+        using var source = new FileStream(
             sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read,
             CopyBufferBytes, FileOptions.Asynchronous | FileOptions.SequentialScan);
-        await using var destination = new FileStream(
+        using var destination = new FileStream(
             destinationPath, FileMode.CreateNew, FileAccess.Write, FileShare.None,
             CopyBufferBytes, FileOptions.Asynchronous | FileOptions.WriteThrough);
         await source.CopyToAsync(destination, CopyBufferBytes, cancellationToken);
@@ -258,7 +258,7 @@ public sealed class BackupExportService
     private static async Task<BackupPayloadItem> DescribeFileAsync(
         string archivePath, string role, string filePath, CancellationToken cancellationToken)
     {
-        await using var stream = new FileStream(
+        using var stream = new FileStream(
             filePath, FileMode.Open, FileAccess.Read, FileShare.Read,
             CopyBufferBytes, FileOptions.Asynchronous | FileOptions.SequentialScan);
         var checksum = await SHA256.HashDataAsync(stream, cancellationToken);
@@ -311,7 +311,7 @@ public sealed class BackupExportService
         Exception? failure = null;
         try
         {
-            await using var output = pipeWriter.AsStream(leaveOpen: true);
+            using var output = pipeWriter.AsStream(leaveOpen: true);
             await using var tar = new TarWriter(output, TarEntryFormat.Pax, leaveOpen: true);
             await WriteTarEntryAsync(tar, "manifest.json", new MemoryStream(manifestBytes, writable: false), cancellationToken);
 
@@ -320,14 +320,14 @@ public sealed class BackupExportService
                 cancellationToken.ThrowIfCancellationRequested();
                 if (item.FilePath is not null)
                 {
-                    await using var content = new FileStream(
+                    using var content = new FileStream(
                         item.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read,
                         CopyBufferBytes, FileOptions.Asynchronous | FileOptions.SequentialScan);
                     await WriteTarEntryAsync(tar, item.ArchivePath, content, cancellationToken);
                 }
                 else
                 {
-                    await using var content = new MemoryStream(item.MemoryContent
+                    using var content = new MemoryStream(item.MemoryContent
                         ?? throw new InvalidOperationException("Backup payload " + item.ArchivePath + " has no content."), writable: false);
                     await WriteTarEntryAsync(tar, item.ArchivePath, content, cancellationToken);
                 }
@@ -355,7 +355,7 @@ public sealed class BackupExportService
         Exception? failure = null;
         try
         {
-            await using var input = pipeReader.AsStream(leaveOpen: true);
+            using var input = pipeReader.AsStream(leaveOpen: true);
             return await BackupContainerV1.EncryptStreamToFileAtomicallyAsync(
                 input, candidatePath, passphrase, cancellationToken);
         }
@@ -404,7 +404,7 @@ public sealed class BackupExportService
         Exception? failure = null;
         try
         {
-            await using var output = pipeWriter.AsStream(leaveOpen: true);
+            using var output = pipeWriter.AsStream(leaveOpen: true);
             return await BackupContainerV1.DecryptFileToStreamAsync(containerPath, output, passphrase, cancellationToken);
         }
         catch (Exception error)
@@ -424,7 +424,7 @@ public sealed class BackupExportService
         Exception? failure = null;
         try
         {
-            await using var input = pipeReader.AsStream(leaveOpen: true);
+            using var input = pipeReader.AsStream(leaveOpen: true);
             await using var tar = new TarReader(input, leaveOpen: true);
             var first = await tar.GetNextEntryAsync(copyData: false, cancellationToken);
             if (first is null || first.EntryType != TarEntryType.RegularFile || !string.Equals(first.Name, "manifest.json", StringComparison.Ordinal))

@@ -46,7 +46,7 @@ internal sealed record BackupPayloadManifestV1(
                 throw new InvalidOperationException("The backup manifest entry has an invalid size or checksum: " + entry.Path);
         }
 
-        return new BackupPayloadManifestV1(document.CreatedAtUtc, document.Entries);
+        return new BackupPayloadManifestV1(document.CreatedAtUtc!, document.Entries);
     }
 
     /// <summary>

@@ -491,7 +491,7 @@ public sealed class BackupRestoreService
         Exception? failure = null;
         try
         {
-            await using var output = writer.AsStream(leaveOpen: true);
+            using var output = writer.AsStream(leaveOpen: true);
             return await BackupContainerV1.DecryptFileToStreamAsync(
                 sourcePath,
                 output,
@@ -518,7 +518,7 @@ public sealed class BackupRestoreService
         byte[]? portableKey = null;
         try
         {
-            await using var input = reader.AsStream(leaveOpen: true);
+            using var input = reader.AsStream(leaveOpen: true);
             await using var tar = new TarReader(input, leaveOpen: true);
             var manifestEntry = await tar.GetNextEntryAsync(copyData: false, cancellationToken);
             if (manifestEntry is null
@@ -612,7 +612,7 @@ public sealed class BackupRestoreService
         long total = 0;
         try
         {
-            await using (var output = new FileStream(
+            using (var output = new FileStream(
                              temporaryPath,
                              FileMode.CreateNew,
                              FileAccess.Write,
@@ -882,7 +882,7 @@ public sealed class BackupRestoreService
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var bytes = new UTF8Encoding(false).GetBytes(content);
-        await using var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024,
+        using var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024,
             FileOptions.WriteThrough | FileOptions.Asynchronous);
         await output.WriteAsync(bytes, cancellationToken);
         await output.FlushAsync(cancellationToken);
