@@ -100,8 +100,8 @@ public sealed class VaultDataCoreTests : IDisposable
         await CreateReadyVaultWithTaskAsync("Quarterly report");
         using var backup = _gate.Enter(MaintenanceOperationKind.Backup);
 
-        var refused = await Assert.ThrowsAsync<MaintenanceOperationInProgressException>(() => _search.RebuildAsync());
-        Assert.Equal(MaintenanceOperationKind.Backup, refused.ActiveOperation.Kind);
+        await Assert.ThrowsAsync<MaintenanceOperationInProgressException>(() => _search.RebuildAsync());
+        Assert.Equal(new MaintenanceOperationState(MaintenanceOperationKind.Backup, MaintenanceOperationPhase.Running), _gate.ActiveOperation);
     }
 
     [Fact]

@@ -7,7 +7,4 @@ public sealed record MaintenanceOperationState(
 
 /// <summary>Thrown when a maintenance operation is asked for while another one runs.</summary>
 public sealed class MaintenanceOperationInProgressException(MaintenanceOperationState activeOperation)
-    : InvalidOperationException($"A {activeOperation.Kind} maintenance operation is already in progress.")
-{
-    public MaintenanceOperationState ActiveOperation { get; } = activeOperation;
-}
+    : InvalidOperationException($"A {activeOperation.Kind} maintenance operation is already in progress.");

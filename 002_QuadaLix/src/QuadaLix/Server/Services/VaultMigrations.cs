@@ -4,19 +4,15 @@ using System.Globalization;
 
 namespace PelriTo.Server.Services;
 
-internal sealed record VaultMigrationResult(int PreviousVersion, int CurrentVersion, bool SearchProjectionBackfilled);
+internal sealed record VaultMigrationResult(bool SearchProjectionBackfilled);
 
 internal sealed class VaultSchemaTooNewException(int foundVersion, int supportedVersion)
-    : Exception($"The Vault uses schema version {foundVersion}, but this QuadaLix supports version {supportedVersion}. Update QuadaLix to open it.")
-{
-    public int FoundVersion { get; } = foundVersion;
-    public int SupportedVersion { get; } = supportedVersion;
-}
+    : Exception($"The Vault uses schema version {foundVersion}, but this QuadaLix supports version {supportedVersion}. Update QuadaLix to open it.");
 
 /// <summary>
-/// Creates and upgrades the Vault schema one version step at a time. Each
-/// step runs in its own transaction and records its version in
-/// schema_version, so an applied step is never repeated.
+/// Brings a Vault to the current schema: a new Vault gets the whole schema,
+/// its identity marker and its version row in one transaction, so the step
+/// is never repeated; a newer Vault is refused.
 /// </summary>
 internal static class VaultMigrations
 {
@@ -162,7 +158,7 @@ internal static class VaultMigrations
 
         if (previousVersion >= VaultDatabase.CurrentSchemaVersion)
         {
-            return new VaultMigrationResult(previousVersion, previousVersion, SearchProjectionBackfilled: false);
+            return new VaultMigrationResult(SearchProjectionBackfilled: false);
         }
 
         if (previousVersion != 0)
@@ -179,7 +175,7 @@ internal static class VaultMigrations
             $"INSERT INTO schema_version(version, applied_at) VALUES ({VaultDatabase.CurrentSchemaVersion}, unixepoch());",
             cancellationToken);
         await transaction.CommitAsync(cancellationToken);
-        return new VaultMigrationResult(previousVersion, VaultDatabase.CurrentSchemaVersion, SearchProjectionBackfilled: true);
+        return new VaultMigrationResult(SearchProjectionBackfilled: true);
     }
 
     /// <summary>
