@@ -5,7 +5,7 @@ namespace PelriTo.Server.Models.Vault;
 public sealed record PersonRecord(
     long Id,
     string Name,
-    string Role,
+    string? Role,
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt,
     DateTimeOffset? DeletedAt,

@@ -1,9 +1,10 @@
 namespace PelriTo.Server.Models.Vault;
 
 public sealed record StartMeetingCommand(
-    string Title,
-    string Details,
-    VaultChangeOrigin Origin);
+    VaultChangeOrigin Origin,
+    string? Title = null,
+    string? Details = null,
+    DateTimeOffset? StartAt = null);
 
 public sealed record UpdateMeetingCommand(long Id, MeetingEditValues Values, VaultChangeOrigin Origin);
 

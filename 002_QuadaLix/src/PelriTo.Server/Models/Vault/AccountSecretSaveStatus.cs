@@ -13,6 +13,6 @@ namespace PelriTo.Server.Models.Vault;
 public sealed record AccountSecretSaveStatus(
     long AccountId,
     bool HasSecret,
-    AccountSecretStrengthAssessment Strength,
+    AccountSecretStrengthAssessment? Strength,
     DateTimeOffset UpdatedAt,
     AccountSecretFormat? Format = null);

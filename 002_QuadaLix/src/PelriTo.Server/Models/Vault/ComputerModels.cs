@@ -19,7 +19,7 @@ public sealed record ComputerRecord(
     DateTimeOffset UpdatedAt,
     DateTimeOffset? DeletedAt,
     string Source,
-    string SourceDetail);
+    string? SourceDetail);
 
 /// <summary>
 /// Kommando zum Anlegen eines Computers.

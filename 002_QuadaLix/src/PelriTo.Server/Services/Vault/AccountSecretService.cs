@@ -19,7 +19,7 @@ public interface IAccountSecretService
 
     // Reads -------------------------------------------------------------------------------
 
-    Task<string> GetSecretAsync(long accountId, CancellationToken cancellationToken = default);
+    Task<string?> GetSecretAsync(long accountId, CancellationToken cancellationToken = default);
 
     Task<AccountSecretSaveStatus> GetStatusAsync(long accountId, CancellationToken cancellationToken = default);
 
@@ -32,5 +32,5 @@ public interface IAccountSecretService
 
     string GeneratePassphrase(PassphraseGenerationOptions? options = null);
 
-    AccountSecretStrengthAssessment Assess(string value, AccountSecretFormat format);
+    AccountSecretStrengthAssessment Assess(string? value, AccountSecretFormat format);
 }

@@ -22,7 +22,7 @@ public interface IComputerService
         ComputerLifecycleCommand command,
         CancellationToken cancellationToken = default);
 
-    Task<ComputerRecord> GetAsync(long id, CancellationToken cancellationToken = default);
+    Task<ComputerRecord?> GetAsync(long id, CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<ComputerRecord>> ListAsync(bool includeDeleted = false, CancellationToken cancellationToken = default);
 

@@ -26,7 +26,7 @@ public interface IMeetingService
         MeetingLifecycleCommand command,
         CancellationToken cancellationToken = default);
 
-    Task<MeetingAggregate> GetAsync(long id, CancellationToken cancellationToken = default);
+    Task<MeetingAggregate?> GetAsync(long id, CancellationToken cancellationToken = default);
 
     Task<MeetingAggregate?> GetActiveAsync(CancellationToken cancellationToken = default);
 

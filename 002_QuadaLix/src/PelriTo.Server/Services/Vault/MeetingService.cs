@@ -33,7 +33,9 @@ internal sealed class MeetingService : IMeetingService
 
     public async Task<VaultOperationResult<MeetingAggregate>> StartAsync(StartMeetingCommand command, CancellationToken cancellationToken = default)
     {
-        var errors = VaultModelValidator.ValidateMeeting(command.Title, command.StartAt, stopAt: null, command.Origin).ToList();
+        var startAt = NormalizeInstant(command.StartAt ?? _timeProvider.GetUtcNow());
+        var title = VaultStorageValues.TrimToNull(command.Title) ?? MeetingTitleFormatter.CreateDefault(startAt);
+        var errors = VaultModelValidator.ValidateMeeting(title, startAt, stopAt: null, command.Origin).ToList();
         if (errors.Count > 0)
         {
             return VaultOperationResult<MeetingAggregate>.Failure(errors.ToArray());
@@ -53,10 +55,11 @@ internal sealed class MeetingService : IMeetingService
         var meeting = await _meetings.CreateAsync(
             connection,
             transaction,
-            command.Title.Trim(),
-            NormalizeInstant(command.StartAt),
+            title,
+            startAt,
             now,
             now,
+            command.Origin,
             cancellationToken);
 
         await _journal.InsertAsync(

@@ -1,16 +1,16 @@
 namespace PelriTo.Server.Models.Vault;
 
 public sealed record CreateAccountCommand(
-    string Title,
-    string Login,
+    string? Title,
+    string? Login,
     string? Url,
     string? Purpose,
     VaultChangeOrigin Origin);
 
 public sealed record UpdateAccountCommand(
     long Id,
-    string Title,
-    string Login,
+    string? Title,
+    string? Login,
     string? Url,
     string? Purpose,
     VaultChangeOrigin Origin);

@@ -4,25 +4,25 @@ namespace PelriTo.Server.Models.Vault;
 
 public sealed record NoteRecord(
     long Id,
-    string Title,
+    string? Title,
     string Body,
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt,
     DateTimeOffset? DeletedAt,
     string Source,
-    string SourceDetail);
+    string? SourceDetail);
 
 public sealed record VaultTaskRecord(
     long Id,
     string Title,
-    string Details,
+    string? Details,
     VaultTaskStatus Status,
     DateOnly? DueDate,
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt,
     DateTimeOffset? DeletedAt,
     string Source,
-    string SourceDetail);
+    string? SourceDetail);
 
 public sealed record JournalEntryRecord(
     long Id,
@@ -33,9 +33,9 @@ public sealed record JournalEntryRecord(
     IReadOnlyList<string> ChangedFields,
     DateTimeOffset CreatedAt,
     string Source,
-    string SourceDetail);
+    string? SourceDetail);
 
 public sealed record CreatePersonCommand(
     string Name,
-    string Role,
+    string? Role,
     VaultChangeOrigin Origin);
