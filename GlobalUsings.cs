@@ -6,6 +6,7 @@ global using PelriTo.Server.Services;
 global using PelriTo.Server.Services.Backup;
 global using PelriTo.Server.Services.Vault;
 global using QuadaLix;
+global using QuadaLix.App.UI.PelriTo;
 global using QuadaLix.Kernel;
 global using SelvaVel.License;
 

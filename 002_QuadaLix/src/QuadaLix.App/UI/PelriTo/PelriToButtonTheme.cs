@@ -208,7 +208,7 @@ internal static class PelriToButtonTheme
         graphics.Clear(BackdropColor(button, palette));
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         graphics.PixelOffsetMode = PixelOffsetMode.Half;
-        var radius = button.LogicalToDeviceUnits(8);
+        var radius = (int)(8 * graphics.DpiX / 96);
         var rect = new RectangleF(0.5f, 0.5f, button.Width - 1, button.Height - 1);
 
         using (var fill = new SolidBrush(FaceColor(button, face)))
@@ -225,9 +225,9 @@ internal static class PelriToButtonTheme
         if (face.Selected)
         {
             // Selected buttons carry a thin Notice bar below their text.
-            int barWidthPx = button.LogicalToDeviceUnits(16);
-            int barHeightPx = button.LogicalToDeviceUnits(3);
-            int barTopPx = button.Height - barHeightPx - button.LogicalToDeviceUnits(2);
+            int barWidthPx = (int)(16 * graphics.DpiX / 96);
+            int barHeightPx = (int)(3 * graphics.DpiX / 96);
+            int barTopPx = button.Height - barHeightPx - (int)(2 * graphics.DpiX / 96);
             using var indicator = new SolidBrush(palette.Notice);
             graphics.FillRoundedRectangle(
                 indicator,
@@ -339,7 +339,7 @@ internal static class PelriToButtonTheme
     private static (bool ShowFocusCues, bool ShowAccelerators) KeyboardCues(Button button)
     {
         const int uisf_hideFocus = 0x0001, uisf_hideAccel = 0x0002;
-        int state = (int)SendMessage(button.Handle, 0x00000129, 0, 0);
+        int state = Environment.OSVersion.Platform == PlatformID.Win32NT ? (int)SendMessage(button.Handle, 0x00000129, 0, 0) : 0;
         return ((state & uisf_hideFocus) == 0, (state & uisf_hideAccel) == 0);
     }
 }
