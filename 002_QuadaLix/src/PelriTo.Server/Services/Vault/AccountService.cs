@@ -75,7 +75,7 @@ internal sealed class AccountService : IAccountService
             changedFields.Add("purpose");
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var account = await _accounts.InsertAsync(connection, transaction, title, login, url, purpose, command.Origin, cancellationToken);
         await _journal.InsertAsync(
             connection,
@@ -108,7 +108,7 @@ internal sealed class AccountService : IAccountService
         var purpose = VaultStorageValues.TrimToNull(command.Purpose);
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var current = await _accounts.GetAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
             return await RollbackFailureAsync(transaction, NotFound(command.Id), cancellationToken);
@@ -191,7 +191,7 @@ internal sealed class AccountService : IAccountService
             return Failure(errors);
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var current = await _accounts.GetAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
             return await RollbackFailureAsync(transaction, NotFound(command.Id), cancellationToken);

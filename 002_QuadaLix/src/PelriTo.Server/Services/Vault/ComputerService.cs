@@ -34,7 +34,7 @@ internal sealed class ComputerService : IComputerService
         var purpose = VaultStorageValues.TrimToNull(command.Purpose);
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var computer = await _computers.InsertAsync(connection, transaction, host, purpose, command.Origin, cancellationToken);
         await _journal.InsertAsync(
             connection,
@@ -65,7 +65,7 @@ internal sealed class ComputerService : IComputerService
         var purpose = VaultStorageValues.TrimToNull(command.Purpose);
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var current = await _computers.GetAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
             return await RollbackFailureAsync(transaction, NotFound(command.Id), cancellationToken);
@@ -137,7 +137,7 @@ internal sealed class ComputerService : IComputerService
             return Failure(errors);
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var current = await _computers.GetAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
             return await RollbackFailureAsync(transaction, NotFound(command.Id), cancellationToken);

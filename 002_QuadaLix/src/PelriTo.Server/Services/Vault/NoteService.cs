@@ -61,7 +61,7 @@ internal sealed class NoteService : INoteService
         var body = command.Body;
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var note = await _notes.InsertAsync(connection, transaction, title, body, command.Origin, cancellationToken);
         await _journal.InsertAsync(
             connection,
@@ -92,7 +92,7 @@ internal sealed class NoteService : INoteService
         var body = command.Body;
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var current = await _notes.GetAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
             return await RollbackFailureAsync(transaction, NotFound(command.Id), cancellationToken);
@@ -163,7 +163,7 @@ internal sealed class NoteService : INoteService
             return Failure(errors);
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var current = await _notes.GetAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
             return await RollbackFailureAsync(transaction, NotFound(command.Id), cancellationToken);

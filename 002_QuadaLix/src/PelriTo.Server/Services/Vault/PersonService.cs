@@ -61,7 +61,7 @@ internal sealed class PersonService : IPersonService
         var role = VaultStorageValues.TrimToNull(command.Role);
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var person = await _people.InsertAsync(connection, transaction, name, role, command.Origin, cancellationToken);
         await _journal.InsertAsync(
             connection,
@@ -92,7 +92,7 @@ internal sealed class PersonService : IPersonService
         var role = VaultStorageValues.TrimToNull(command.Role);
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var current = await _people.GetAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
             return await RollbackFailureAsync(transaction, NotFound(command.Id), cancellationToken);
@@ -163,7 +163,7 @@ internal sealed class PersonService : IPersonService
             return Failure(errors);
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var current = await _people.GetAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
             return await RollbackFailureAsync(transaction, NotFound(command.Id), cancellationToken);

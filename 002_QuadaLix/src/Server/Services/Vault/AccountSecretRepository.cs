@@ -77,7 +77,8 @@ internal sealed class AccountSecretRepository
             transaction,
             """
             UPDATE account_secret
-            SET deleted_at = unixepoch(),
+            SET secret = NULL,
+                deleted_at = unixepoch(),
                 updated_at = unixepoch(),
                 source = $source,
                 source_detail = $source_detail

@@ -49,7 +49,7 @@ internal sealed class AccountSecretService : IAccountSecretService
         }
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var account = await _accounts.GetAsync(connection, transaction, command.AccountId, cancellationToken);
         if (account is null) return await RollbackFailureAsync(transaction, NotFound(command.AccountId), cancellationToken);
         if (account.DeletedAt is not null)
@@ -106,7 +106,7 @@ internal sealed class AccountSecretService : IAccountSecretService
         if (errors.Count > 0) return Failure(errors);
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
         var account = await _accounts.GetAsync(connection, transaction, command.AccountId, cancellationToken);
         if (account is null) return await RollbackFailureAsync(transaction, NotFound(command.AccountId), cancellationToken);
         if (account.DeletedAt is not null)
@@ -169,7 +169,7 @@ internal sealed class AccountSecretService : IAccountSecretService
     {
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
         var ids = await _secrets.ListAccountIdsWithSecretsAsync(connection, cancellationToken);
-        return ids.ToHashSet();
+        return new ReadOnlyHashSet<long>(ids);
     }
 
     private static AccountSecretSaveStatus AbsentStatus(long accountId)
