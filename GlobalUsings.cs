@@ -7,6 +7,7 @@ global using PelriTo.Server.Services.Backup;
 global using PelriTo.Server.Services.Vault;
 global using QuadaLix;
 global using QuadaLix.App.UI.PelriTo;
+global using QuadaLix.UI.Forms;
 global using QuadaLix.Kernel;
 global using SelvaVel.License;
 

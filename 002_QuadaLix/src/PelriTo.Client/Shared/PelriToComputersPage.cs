@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 
 namespace PelriTo.Client.Shared;
 
-internal sealed class PelriToComputersPage : UserControl, IPelriToThemedPage
+internal sealed partial class PelriToComputersPage : UserControl, IPelriToThemedPage
 {
     private readonly IComputerService _service;
     private readonly Func<ComputerRecord, bool> _confirmDelete;

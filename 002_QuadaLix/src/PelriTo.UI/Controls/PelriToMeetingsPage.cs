@@ -183,8 +183,8 @@ internal sealed partial class PelriToMeetingsPage : UserControl, IPelriToThemedP
         _detailsTextBox.ScrollBars = ScrollBars.Vertical;
         _detailsTextBox.WordWrap = true;
         _detailsTextBox.Dock = DockStyle.Fill;
-        _startField = new("Meeting start", includeEmptyValue: false);
-        _stopField = new("Meeting stop", includeEmptyValue: true);
+        _startField = new("Meeting start", allowEmpty: false);
+        _stopField = new("Meeting stop", allowEmpty: true);
 
         var titleRow = CreateTwoColumnField(_meetingTitleLabel, _meetingTitleTextBox);
         var startRow = CreateTwoColumnField(_startLabel, _startField);

@@ -69,8 +69,8 @@ internal sealed class PelriToSearchPanel : UserControl, IPelriToThemedPage
         {
             Dock = DockStyle.Fill,
             BorderStyle = BorderStyle.FixedSingle,
-            AccessibleName = "Search People, Notes, Tasks, Meetings, and Computers",
-            PlaceholderText = "Search People, Notes, Tasks, Meetings, and Computers",
+            AccessibleName = "Search People, Notes, Tasks, Meetings, Computers, and Accounts",
+            PlaceholderText = "Search People, Notes, Tasks, Meetings, Computers, and Accounts",
             Margin = new Padding(0, 0, 8, 0),
             TabStop = true
         };
@@ -240,9 +240,9 @@ internal sealed class PelriToSearchPanel : UserControl, IPelriToThemedPage
             ? palette.PrimaryText
             : palette.DisabledForeground;
         _resultsList.RefreshTheme();
-        PelriToButtonTheme.ApplyAction(_searchButton, palette, acceptButton: true);
-        PelriToButtonTheme.ApplyAction(_clearButton, palette, acceptButton: false);
-        PelriToButtonTheme.ApplyAction(_retryButton, palette, acceptButton: false);
+        PelriToButtonTheme.ApplyAction(_searchButton, palette, isPrimary: true);
+        PelriToButtonTheme.ApplyAction(_clearButton, palette, isPrimary: false);
+        PelriToButtonTheme.ApplyAction(_retryButton, palette, isPrimary: false);
     }
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
@@ -267,7 +267,7 @@ internal sealed class PelriToSearchPanel : UserControl, IPelriToThemedPage
     private async Task RunSearchAsync()
     {
         PelriToPageOperation? operation;
-        if (_operations.TryBegin(CancellationToken.None, out operation) != PelriToOperationAdmission.Started
+        if (_operations.TryBegin(CancellationToken.None, out operation) != PelriToOperationAdmission.Accepted
             || operation is null)
             return;
 
@@ -351,7 +351,7 @@ internal sealed class PelriToSearchPanel : UserControl, IPelriToThemedPage
         if (_resultsList.SelectedItems.Count == 0 || _resultsList.SelectedItems[0].Tag is not VaultSearchResult result)
             return false;
         PelriToPageOperation? operation;
-        if (_operations.TryBegin(CancellationToken.None, out operation) != PelriToOperationAdmission.Started
+        if (_operations.TryBegin(CancellationToken.None, out operation) != PelriToOperationAdmission.Accepted
             || operation is null)
             return false;
         _activeOperation = operation;

@@ -535,7 +535,7 @@ internal sealed partial class PelriToTasksPage : UserControl, IPelriToThemedPage
             return;
         }
 
-        var command = new TaskLifecycleCommand(task.Id, task.Version, VaultChangeOrigin.User);
+        var command = new TaskLifecycleCommand(task.Id, VaultChangeOrigin.User);
         var result = isRestore
             ? await RunDatabaseAsync(token => _service.RestoreAsync(command, token))
             : await RunDatabaseAsync(token => _service.SoftDeleteAsync(command, token));
