@@ -33,14 +33,16 @@ internal sealed class MeetingService : IMeetingService
 
     public async Task<VaultOperationResult<MeetingAggregate>> StartAsync(StartMeetingCommand command, CancellationToken cancellationToken = default)
     {
-        var errors = VaultModelValidator.ValidateMeeting(command.Title, command.StartAt, stopAt: null, command.Origin).ToList();
+        var startAt = NormalizeInstant(command.StartAt ?? _timeProvider.GetUtcNow());
+        var title = VaultStorageValues.TrimToNull(command.Title) ?? MeetingTitleFormatter.CreateDefault(startAt);
+        var errors = VaultModelValidator.ValidateMeeting(title, startAt, stopAt: null, command.Origin).ToList();
         if (errors.Count > 0)
         {
             return VaultOperationResult<MeetingAggregate>.Failure(errors.ToArray());
         }
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = (SqliteTransaction)connection.BeginTransaction();
+        using var transaction = (SqliteTransaction)connection.BeginTransaction();
 
         var active = await _meetings.GetActiveAsync(connection, transaction, cancellationToken);
         if (active is not null)
@@ -53,10 +55,11 @@ internal sealed class MeetingService : IMeetingService
         var meeting = await _meetings.CreateAsync(
             connection,
             transaction,
-            command.Title.Trim(),
-            NormalizeInstant(command.StartAt),
+            title,
+            startAt,
             now,
             now,
+            command.Origin,
             cancellationToken);
 
         await _journal.InsertAsync(
@@ -88,7 +91,7 @@ internal sealed class MeetingService : IMeetingService
         }
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = (SqliteTransaction)connection.BeginTransaction();
+        using var transaction = (SqliteTransaction)connection.BeginTransaction();
 
         var current = await LoadAggregateAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
@@ -165,7 +168,7 @@ internal sealed class MeetingService : IMeetingService
         }
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = (SqliteTransaction)connection.BeginTransaction();
+        using var transaction = (SqliteTransaction)connection.BeginTransaction();
 
         var current = await LoadAggregateAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
@@ -255,7 +258,7 @@ internal sealed class MeetingService : IMeetingService
         }
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = (SqliteTransaction)connection.BeginTransaction();
+        using var transaction = (SqliteTransaction)connection.BeginTransaction();
 
         var current = await LoadAggregateAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
@@ -339,7 +342,7 @@ internal sealed class MeetingService : IMeetingService
         }
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        await using var transaction = (SqliteTransaction)connection.BeginTransaction();
+        using var transaction = (SqliteTransaction)connection.BeginTransaction();
 
         var current = await _meetings.GetAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
