@@ -24,6 +24,59 @@ internal static class PelriToPreferencesFile
         "suggest_hello_after_restore";
     private const string StartWithWindowsProperty = "start_with_windows";
 
+    /// <summary>
+    /// Reads the preferences a previous run saved; a missing, unreadable or
+    /// damaged file, or one of another format, gives the defaults.
+    /// </summary>
+    internal static PelriToPreferences Load(string path)
+    {
+        try
+        {
+            if (!File.Exists(path))
+                return PelriToPreferences.Default;
+            using var document = JsonDocument.Parse(File.ReadAllText(path));
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object ||
+                !root.TryGetProperty(FormatVersionProperty, out var version) ||
+                version.ValueKind != JsonValueKind.Number ||
+                !version.TryGetInt32(out var formatVersion) ||
+                formatVersion != FormatVersion)
+            {
+                return PelriToPreferences.Default;
+            }
+
+            return new PelriToPreferences(
+                ReadHotkey(root),
+                ReadHotkeyEnabled(root),
+                ReadLastDestination(root),
+                ReadSelectedRecords(root),
+                ReadBackupDestinationPath(root),
+                ReadAutoLockInterval(root),
+                ReadVaultSetupComplete(root),
+                ReadVaultSetupHelloRequested(root),
+                ReadSuggestHelloAfterRestore(root),
+                ReadStartWithWindows(root));
+        }
+        catch (Exception exception) when (
+            exception is IOException or UnauthorizedAccessException or
+                JsonException)
+        {
+            return PelriToPreferences.Default;
+        }
+    }
+
+    private static GlobalHotkeyCombination ReadHotkey(JsonElement root) =>
+        root.TryGetProperty(HotkeyProperty, out var value) &&
+        value.ValueKind == JsonValueKind.String &&
+        GlobalHotkeyCatalog.TryParse(value.GetString()!, out var combination)
+            ? combination
+            : GlobalHotkeyCatalog.Default;
+
+    private static bool ReadHotkeyEnabled(JsonElement root) =>
+        // Absent => on, as in the defaults; only an explicit false turns it off.
+        !root.TryGetProperty(HotkeyEnabledProperty, out var value) ||
+        value.ValueKind != JsonValueKind.False;
+
     private static PelriToDestination? ReadLastDestination(JsonElement root)
     {
         if (!root.TryGetProperty(LastDestinationProperty, out var value) ||

@@ -1,3 +1,5 @@
+namespace QuadaLix;
+
 internal interface IGlobalHotkeyRegistrar : IDisposable
 {
     event Action<int>? Pressed;
