@@ -1,6 +1,8 @@
+using Microsoft.Extensions.Logging.Abstractions;
 using PelriTo.Server.Models.Vault;
 using PelriTo.Server.Services;
 using PelriTo.Server.Services.Vault;
+using QuadaLix.Kernel;
 
 namespace QuadaLix.Tests;
 
@@ -8,7 +10,13 @@ public sealed class TrayHelpersTests : IDisposable
 {
     private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "quadalix-tray-" + Guid.NewGuid().ToString("N"))).FullName;
 
-    public void Dispose() => Directory.Delete(_folder, recursive: true);
+    private VaultDatabase? _database;
+
+    public void Dispose()
+    {
+        _database?.Dispose();
+        Directory.Delete(_folder, recursive: true);
+    }
 
     [Fact]
     public void PreferencesSavedByOneRunAreReadByTheNext()
@@ -53,16 +61,17 @@ public sealed class TrayHelpersTests : IDisposable
     [Fact]
     public async Task CopiedSecretIsClearedLaterUnlessAnotherProgramReplacedIt()
     {
-        var secrets = new SecretsDouble { [5] = "s3cret-five", [6] = "s3cret-six" };
-        var clipboard = new WindowsAccountClipboard();
-        using var controller = new AccountSecretCopyController(secrets, clipboard, TimeSpan.FromMilliseconds(300));
+        var (accounts, secrets) = await OpenVaultAsync();
+        var bank = await CreateAccountAsync(accounts, secrets, "Bank", "Blue-Harbor-42-Quiet!");
+        var mail = await CreateAccountAsync(accounts, secrets, "Mail", "Green-Meadow-17-Calm!");
+        using var controller = new AccountSecretCopyController(secrets, new WindowsAccountClipboard(), TimeSpan.FromMilliseconds(300));
 
-        Assert.True(await controller.TryCopyAsync(5));
-        Assert.Equal("s3cret-five", Clipboard.GetText());
+        Assert.True(await controller.TryCopyAsync(bank));
+        Assert.Equal("Blue-Harbor-42-Quiet!", Clipboard.GetText());
         await Task.Delay(900);
         Assert.Equal(string.Empty, Clipboard.GetText());
 
-        Assert.True(await controller.TryCopyAsync(6));
+        Assert.True(await controller.TryCopyAsync(mail));
         Clipboard.SetText("pasted by another program");
         await Task.Delay(900);
         Assert.Equal("pasted by another program", Clipboard.GetText());
@@ -71,34 +80,39 @@ public sealed class TrayHelpersTests : IDisposable
     [Fact]
     public async Task CopyFailsWithoutTouchingTheClipboardWhenTheSecretCannotBeRead()
     {
-        var secrets = new SecretsDouble { [5] = "s3cret-five" };
+        var (accounts, secrets) = await OpenVaultAsync();
+        var bank = await CreateAccountAsync(accounts, secrets, "Bank", "Blue-Harbor-42-Quiet!");
+        var bare = (await accounts.CreateAsync(new CreateAccountCommand("No secret", null, null, null, VaultChangeOrigin.User))).Value!.Id;
         Clipboard.SetText("what the user had");
         using var controller = new AccountSecretCopyController(secrets, new WindowsAccountClipboard());
 
-        Assert.False(await controller.TryCopyAsync(99));
-        secrets.Unavailable = true;
-        Assert.False(await controller.TryCopyAsync(5));
-        Assert.Equal("what the user had", Clipboard.GetText());
-
-        secrets.Unavailable = false;
-        Assert.True(await controller.TryCopyAsync(5));
+        Assert.False(await controller.TryCopyAsync(bare));
+        Assert.True(await controller.TryCopyAsync(bank));
         controller.ClearIfOwned();
         Assert.Equal(string.Empty, Clipboard.GetText());
+
+        Clipboard.SetText("what the user had");
+        _database!.Lock();
+        Assert.False(await controller.TryCopyAsync(bank));
+        Assert.Equal("what the user had", Clipboard.GetText());
     }
 
     [Fact]
-    public void PickerEntriesAreTheLiveAccountsWithASecretAndTheFilterKeepsMatches()
+    public async Task PickerEntriesAreTheLiveAccountsWithASecretAndTheFilterKeepsMatches()
     {
-        var now = DateTimeOffset.UtcNow;
-        AccountRecord Account(long id, string title, DateTimeOffset? deleted = null) =>
-            new(id, title, "login", null, null, now, now, deleted, "manual", null);
-        var accounts = new[] { Account(1, "zeta mail"), Account(2, "Bank"), Account(3, "no secret"), Account(4, "Archived", now), Account(5, "alpha Mail") };
+        var (accounts, secrets) = await OpenVaultAsync();
+        var zeta = await CreateAccountAsync(accounts, secrets, "zeta mail", "Blue-Harbor-42-Quiet!");
+        var bank = await CreateAccountAsync(accounts, secrets, "Bank", "Green-Meadow-17-Calm!");
+        await accounts.CreateAsync(new CreateAccountCommand("no secret", null, null, null, VaultChangeOrigin.User));
+        var archived = await CreateAccountAsync(accounts, secrets, "Archived", "Red-Canyon-93-Still!");
+        await accounts.SoftDeleteAsync(new AccountLifecycleCommand(archived, VaultChangeOrigin.User));
+        var alpha = await CreateAccountAsync(accounts, secrets, "alpha Mail", "Gold-Forest-58-Bright!");
 
-        var entries = AccountSecretEntries.Build(accounts, new ReadOnlyHashSet<long>([1, 2, 4, 5]));
+        var entries = AccountSecretEntries.Build(await accounts.ListAsync(includeDeleted: false), await secrets.ListAccountIdsWithSecretsAsync());
 
-        Assert.Equal(new (long, string)[] { (5, "alpha Mail"), (2, "Bank"), (1, "zeta mail") }, entries);
+        Assert.Equal(new (long, string)[] { (alpha, "alpha Mail"), (bank, "Bank"), (zeta, "zeta mail") }, entries);
         var named = entries.Select(entry => (entry.Id, Name: entry.Title)).ToList();
-        Assert.Equal(new (long, string)[] { (5, "alpha Mail"), (1, "zeta mail") }, AccountSecretEntries.Filter(named, " MAIL "));
+        Assert.Equal(new (long, string)[] { (alpha, "alpha Mail"), (zeta, "zeta mail") }, AccountSecretEntries.Filter(named, " MAIL "));
         Assert.Same(named, AccountSecretEntries.Filter(named, "  "));
         Assert.Empty(AccountSecretEntries.Filter(named, "nothing"));
     }
@@ -106,18 +120,25 @@ public sealed class TrayHelpersTests : IDisposable
     [Fact]
     public void ASecondLaunchSignalsTheRunningInstanceWhichIsTheOnlyOne()
     {
-        using var signalled = new ManualResetEventSlim();
-        using var primary = QuadaLixSingleInstance.Acquire(_folder, []);
-        primary.ListenForSecondLaunch(signalled.Set);
+        using var signals = new SemaphoreSlim(0);
+        using var primary = QuadaLixSingleInstance.Acquire([], _folder);
         Assert.True(primary.IsPrimary);
 
-        using (var second = QuadaLixSingleInstance.Acquire(_folder, [QuadaLixLaunchArgs.TrayArgument]))
+        // One launch signals while the first is still starting, one once it listens.
+        foreach (var listening in new[] { false, true })
         {
+            using var second = QuadaLixSingleInstance.Acquire([QuadaLixLaunchArgs.TrayArgument], _folder);
             Assert.False(second.IsPrimary);
-            Assert.True(second.TrySignalPrimary());
+            second.SignalPrimary();
+            if (!listening)
+            {
+                primary.ListenForSecondLaunch(() => signals.Release());
+            }
+
+            Assert.True(signals.Wait(TimeSpan.FromSeconds(10)));
         }
 
-        Assert.True(signalled.Wait(TimeSpan.FromSeconds(10)));
+        Assert.False(signals.Wait(TimeSpan.FromMilliseconds(500)));
     }
 
     [Fact]
@@ -127,8 +148,8 @@ public sealed class TrayHelpersTests : IDisposable
         Assert.Equal("mono", start.FileName);
         Assert.Equal("\"/opt/QuadaLix/QuadaLix.exe\" " + QuadaLixSingleInstance.RestartArgument, start.Arguments);
 
-        var old = QuadaLixSingleInstance.Acquire(_folder, []);
-        var restarted = Task.Run(() => QuadaLixSingleInstance.Acquire(_folder, [QuadaLixSingleInstance.RestartArgument]));
+        var old = QuadaLixSingleInstance.Acquire([], _folder);
+        var restarted = Task.Run(() => QuadaLixSingleInstance.Acquire([QuadaLixSingleInstance.RestartArgument], _folder));
         await Task.Delay(600);
         Assert.False(restarted.IsCompleted);
 
@@ -181,20 +202,21 @@ public sealed class TrayHelpersTests : IDisposable
         Assert.True(LastInputIdle.GetIdle() - before >= TimeSpan.FromSeconds(1));
     }
 
-    /// <summary>The account secret reads the copy controller uses; the rest of the service is not reached.</summary>
-    private sealed class SecretsDouble : Dictionary<long, string>, IAccountSecretService
+    private async Task<(AccountService Accounts, AccountSecretService Secrets)> OpenVaultAsync()
     {
-        internal bool Unavailable { get; set; }
+        var paths = new QuadaLixPaths(Path.Combine(_folder, "vault"));
+        _database = new VaultDatabase(paths, new VaultKeyService(paths.Files), NullLogger<VaultDatabase>.Instance);
+        Assert.True((await _database.CreateNewVaultAsync()).Ready);
+        var journal = new VaultJournalRepository();
+        return (
+            new AccountService(_database, new AccountRepository(), journal, new SearchIndexService(_database, new MaintenanceOperationGate())),
+            new AccountSecretService(_database, new AccountRepository(), new AccountSecretRepository(), journal));
+    }
 
-        public Task<string> GetSecretAsync(long accountId, CancellationToken cancellationToken = default) =>
-            Unavailable ? throw new InvalidOperationException("The vault is locked.") : Task.FromResult(TryGetValue(accountId, out var secret) ? secret : null!);
-
-        public Task<VaultOperationResult<AccountSecretSaveStatus>> SetSecretAsync(SetAccountSecretCommand command, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<VaultOperationResult<AccountSecretSaveStatus>> ClearSecretAsync(ClearAccountSecretCommand command, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<AccountSecretSaveStatus> GetStatusAsync(long accountId, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<IReadOnlySet<long>> ListAccountIdsWithSecretsAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public string GeneratePassword(PasswordGenerationOptions? options = null) => throw new NotSupportedException();
-        public string GeneratePassphrase(PassphraseGenerationOptions? options = null) => throw new NotSupportedException();
-        public AccountSecretStrengthAssessment Assess(string value, AccountSecretFormat format) => throw new NotSupportedException();
+    private static async Task<long> CreateAccountAsync(AccountService accounts, AccountSecretService secrets, string title, string secret)
+    {
+        var account = (await accounts.CreateAsync(new CreateAccountCommand(title, null, null, null, VaultChangeOrigin.User))).Value!;
+        Assert.True((await secrets.SetSecretAsync(new SetAccountSecretCommand(account.Id, secret, AccountSecretFormat.Password, VaultChangeOrigin.User))).Succeeded);
+        return account.Id;
     }
 }
