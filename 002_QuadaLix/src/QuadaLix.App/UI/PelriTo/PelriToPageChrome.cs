@@ -16,8 +16,7 @@ internal static class PelriToPageChrome
             ShowInTaskbar = false,
             AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
-            BackColor = palette.CardBackground,
-            Padding = PelriToSpacing.Card
+            BackColor = palette.CardBackground
         };
         var text = new Label
         {
@@ -46,6 +45,7 @@ internal static class PelriToPageChrome
         layout.Dock = DockStyle.None;
         layout.AutoSize = true;
         layout.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+        layout.Padding = PelriToSpacing.Card;
         layout.Controls.Add(text, 0, 0);
         layout.Controls.Add(buttons, 0, 1);
         dialog.Controls.Add(layout);
