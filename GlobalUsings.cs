@@ -19,6 +19,5 @@ namespace PelriTo.Server.Services.Integrity { }
 namespace PelriTo.Server.Services.Phone { }
 namespace PelriTo.Server.Shell { }
 namespace PelriTo.Server.Storage { }
-namespace PelriTo.Server.UI { }
 namespace PelriTo.Server.Update { }
 namespace QuadaLix.Services { }

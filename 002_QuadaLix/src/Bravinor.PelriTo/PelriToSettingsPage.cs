@@ -54,21 +54,21 @@ internal sealed class PelriToSettingsPage : UserControl, IPelriToThemedPage
 
     internal PelriToBackupDestinationCard BackupDestinationCard => _backupDestinationCard;
 
-    internal event Action<bool> HelloProtectionToggled;
+    internal event Action<bool>? HelloProtectionToggled;
 
-    internal event Action<VaultAutoLockInterval> AutoLockIntervalChosen;
+    internal event Action<VaultAutoLockInterval>? AutoLockIntervalChosen;
 
-    internal event Action WindowsHelloSettingsRequested;
+    internal event Action? WindowsHelloSettingsRequested;
 
-    internal event Action RestoreHintDismissed;
+    internal event Action? RestoreHintDismissed;
 
-    internal event Action BrowseBackupDestinationRequested;
+    internal event Action? BrowseBackupDestinationRequested;
 
-    internal event Action ShowRecoveryCodeRequested;
+    internal event Action? ShowRecoveryCodeRequested;
 
-    internal event Action<bool> DarkThemeChosen;
+    internal event Action<bool>? DarkThemeChosen;
 
-    internal event Action<bool> StartWithWindowsChosen;
+    internal event Action<bool>? StartWithWindowsChosen;
 
     internal bool DisplayLabelsRenderAmpersands => new[]
         {
@@ -300,14 +300,14 @@ internal sealed class PelriToSettingsPage : UserControl, IPelriToThemedPage
     {
         _backupButton.Enabled = !isBusy;
         _backupButton.Text = isBusy ? "Backing Up..." : "Backup";
-        PelriToButtonTheme.ApplyAction(_backupButton, _palette, primary: true);
+        PelriToButtonTheme.ApplyAction(_backupButton, _palette, isPrimary: true);
     }
 
     internal void SetRestoreBusy(bool isBusy)
     {
         _restoreButton.Enabled = !isBusy;
         _restoreButton.Text = isBusy ? "Preparing Restore..." : "Restore";
-        PelriToButtonTheme.ApplyAction(_restoreButton, _palette, primary: false);
+        PelriToButtonTheme.ApplyAction(_restoreButton, _palette, isPrimary: false);
     }
 
     internal void SetSearchRebuildBusy(bool isBusy)
@@ -318,7 +318,7 @@ internal sealed class PelriToSettingsPage : UserControl, IPelriToThemedPage
             SetSearchRebuildStatus(SearchRebuildStatus.Busy);
         }
 
-        PelriToButtonTheme.ApplyAction(_rebuildSearchButton, _palette, primary: false);
+        PelriToButtonTheme.ApplyAction(_rebuildSearchButton, _palette, isPrimary: false);
     }
 
     internal void SetSearchRebuildResult(bool succeeded)
@@ -351,9 +351,9 @@ internal sealed class PelriToSettingsPage : UserControl, IPelriToThemedPage
         _searchTitleLabel.ForeColor = palette.PrimaryText;
         _searchDescriptionLabel.ForeColor = palette.SecondaryText;
         ApplySearchRebuildStatusTheme();
-        PelriToButtonTheme.ApplyAction(_backupButton, palette, primary: true);
-        PelriToButtonTheme.ApplyAction(_restoreButton, palette, primary: false);
-        PelriToButtonTheme.ApplyAction(_rebuildSearchButton, palette, primary: false);
+        PelriToButtonTheme.ApplyAction(_backupButton, palette, isPrimary: true);
+        PelriToButtonTheme.ApplyAction(_restoreButton, palette, isPrimary: false);
+        PelriToButtonTheme.ApplyAction(_rebuildSearchButton, palette, isPrimary: false);
     }
 
     private void SetSearchRebuildStatus(SearchRebuildStatus status)
