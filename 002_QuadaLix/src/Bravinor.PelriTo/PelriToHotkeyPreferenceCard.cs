@@ -1,5 +1,3 @@
-using QuadaLix.App.UI.PelriTo;
-
 namespace QuadaLix;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using PelriTo.Server.Models.Vault;
 using PelriTo.Server.Services.Vault;
 using Microsoft.Extensions.Logging;
-using QuadaLix.App.UI.PelriTo;
 
 namespace PelriTo.Server;
 
@@ -87,8 +86,6 @@ internal sealed class PelriToAccountsPage : UserControl, IPelriToThemedPage
     internal long? SelectedAccountId => _selectedAccount?.Id;
 
     internal string ValidationText => _validationLabel.Text;
-
-    internal string DeleteRestoreButtonText => _deleteRestoreButton.Text;
 
     internal string SecretText => _secretTextBox.Text;
 
@@ -630,7 +627,7 @@ internal sealed class PelriToAccountsPage : UserControl, IPelriToThemedPage
         }
 
         var secret = await RunDatabaseAsync(token => _secretService.GetSecretAsync(account.Id, token));
-        if (string.IsNullOrEmpty(secret))
+        if (secret is null or "")
         {
             SetStatusMessage("This account has no stored secret.");
             return;
@@ -651,12 +648,6 @@ internal sealed class PelriToAccountsPage : UserControl, IPelriToThemedPage
         if (!result.Succeeded)
         {
             ShowValidation(result.Errors);
-            if (result.Errors.Any(error => error.Code == "not_secure_enough"))
-            {
-                _validationLabel.Text += Environment.NewLine + string.Join(
-                    Environment.NewLine, _secretService.Assess(_secretTextBox.Text, SelectedFormat).Guidance);
-            }
-
             return;
         }
 
@@ -1017,7 +1008,7 @@ internal sealed class PelriToAccountsPage : UserControl, IPelriToThemedPage
     };
 
     private static string DisplayTitle(AccountRecord account) =>
-        string.IsNullOrWhiteSpace(account.Title) ? "(Untitled account)" : account.Title;
+        string.IsNullOrWhiteSpace(account.Title) ? "(Untitled account)" : account.Title!;
 
     private void AdjustAccountColumns()
     {

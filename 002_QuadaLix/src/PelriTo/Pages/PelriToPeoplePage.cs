@@ -1,7 +1,6 @@
 using PelriTo.Server.Models.Vault;
 using PelriTo.Server.Services.Vault;
 using Microsoft.Extensions.Logging;
-using QuadaLix.App.UI.PelriTo;
 
 namespace PelriTo.Server;
 
@@ -47,7 +46,6 @@ internal sealed class PelriToPeoplePage : UserControl, IPelriToThemedPage
     private bool _isCreating;
     private bool _showDeleted;
     private bool _suppressSelection;
-    private bool _showingEditor;
     private PelriToPalette _palette = PelriToPalette.Light;
 
     internal string StatusText => _statusLabel.Text;
@@ -58,31 +56,9 @@ internal sealed class PelriToPeoplePage : UserControl, IPelriToThemedPage
 
     internal long? SelectedPersonId => _selectedPerson?.Id;
 
-    internal bool ShowDeleted => _showDeleted;
-
-    internal bool ShowingEditor => _showingEditor;
-
-    internal bool ShowingEmptyState => !_showingEditor;
-
-    internal string EmptyStateText => _emptyLabel.Text;
-
     internal string ValidationText => _validationLabel.Text;
 
     internal string DeleteRestoreButtonText => _deleteRestoreButton.Text;
-
-    internal Color NameInputBackColor => _nameTextBox.BackColor;
-
-    internal Color PeopleListBackColor => _peopleList.BackColor;
-
-    internal string NameText => _nameTextBox.Text;
-
-    internal string RoleText => _roleTextBox.Text;
-
-    internal bool RetryVisible => _retryButton.Visible;
-
-    internal int HeaderHeight => _header.Height;
-
-    internal bool IsScrollable => VerticalScroll.Visible;
 
     public PelriToPeoplePage(
         IPersonService service,
@@ -559,11 +535,8 @@ internal sealed class PelriToPeoplePage : UserControl, IPelriToThemedPage
         SetEditorEnabled(false);
     }
 
-    internal void ShowEditorSurfaceForTest(bool showEditor) => ShowEditor(showEditor);
-
     private void ShowEditor(bool show)
     {
-        _showingEditor = show;
         _editorLayout.Visible = show;
         _emptyLayout.Visible = !show;
         if (show) _editorLayout.BringToFront();

@@ -1,5 +1,3 @@
-using QuadaLix.App.UI.PelriTo;
-
 namespace PelriTo.Server.UI;
 
 /// <summary>
