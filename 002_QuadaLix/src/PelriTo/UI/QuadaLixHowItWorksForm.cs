@@ -6,8 +6,6 @@ namespace PelriTo.Server.UI;
 /// </summary>
 internal sealed class QuadaLixHowItWorksForm : Form
 {
-    internal const string HelloTopicId = "pelrito-hello";
-
     private static readonly IReadOnlyList<(string? Id, string Title, string Text)> Topics =
     [
         (null, "What QuadaLix keeps",
@@ -20,7 +18,7 @@ internal sealed class QuadaLixHowItWorksForm : Form
             Environment.NewLine + Environment.NewLine +
             "Every change is written to the record's History. Delete moves a record to Recently Deleted: " +
             "Show Deleted lists it again, and Restore brings it back."),
-        (HelloTopicId, "Windows Hello and locking",
+        ("pelrito-hello", "Windows Hello and locking",
             "With Windows Hello turned on, the vault key is locked inside this computer's security chip. " +
             "QuadaLix can only get it back after you prove it's you, with your face, fingerprint, or PIN, " +
             "and no other program can do that on your behalf." + Environment.NewLine + Environment.NewLine +
