@@ -10,10 +10,15 @@ using QuadaLix.Kernel;
 
 namespace QuadaLix.Tests;
 
+/// <summary>Mono's WinForms is not safe for two test threads at once: these classes run alone.</summary>
+[CollectionDefinition(nameof(PeopleAccountsPagesTests), DisableParallelization = true)]
+public sealed class PagesCollection;
+
 /// <summary>
 /// The People and Accounts pages over the real services on a temporary vault, each hosted in a
 /// plain form under Xvfb. Page work runs on this thread with the WinForms message loop pumped.
 /// </summary>
+[Collection(nameof(PeopleAccountsPagesTests))]
 public sealed class PeopleAccountsPagesTests : IDisposable
 {
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "quadalix-pages-" + Guid.NewGuid().ToString("N"));
@@ -21,6 +26,7 @@ public sealed class PeopleAccountsPagesTests : IDisposable
     private readonly PersonService _people;
     private readonly AccountService _accounts;
     private readonly AccountSecretService _secrets;
+    private readonly AccountSecretCopyController _copySecret;
 
     public PeopleAccountsPagesTests()
     {
@@ -31,10 +37,12 @@ public sealed class PeopleAccountsPagesTests : IDisposable
         _people = new PersonService(_database, new PersonRepository(), journal, search);
         _accounts = new AccountService(_database, new AccountRepository(), journal, search);
         _secrets = new AccountSecretService(_database, new AccountRepository(), new AccountSecretRepository(), journal);
+        _copySecret = new AccountSecretCopyController(_secrets, new WindowsAccountClipboard());
     }
 
     public void Dispose()
     {
+        _copySecret.Dispose();
         _database.Dispose();
         Directory.Delete(_folder, recursive: true);
     }
@@ -210,7 +218,7 @@ public sealed class PeopleAccountsPagesTests : IDisposable
                 await _secrets.SetSecretAsync(new SetAccountSecretCommand(account.Id, secret, AccountSecretFormat.Passphrase, VaultChangeOrigin.User));
         }
 
-        var page = new PelriToAccountsPage(_accounts, _secrets, new AccountSecretCopyController(_secrets, new WindowsAccountClipboard()), _ => true);
+        var page = new PelriToAccountsPage(_accounts, _secrets, _copySecret, _ => true);
         ShowForm(page);
         await page.InitializeAsync();
         if (account is not null) Assert.True(await page.OpenRecordAsync(account.Id));
@@ -252,6 +260,7 @@ public sealed class PeopleAccountsPagesTests : IDisposable
 }
 
 /// <summary>The Settings cards, the recovery code and restore dialogs and the help window, each shown on its own.</summary>
+[Collection(nameof(PeopleAccountsPagesTests))]
 public sealed class SettingsCardsAndDialogsTests
 {
     [Fact]
