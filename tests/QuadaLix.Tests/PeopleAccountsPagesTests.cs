@@ -58,7 +58,7 @@ public sealed class PeopleAccountsPagesTests : IDisposable
 
         page.SetEditorForTest("Ada Lovelace", "Lead analyst");
         await page.SaveForTestAsync();
-        var person = await _people.GetAsync(page.SelectedPersonId!.Value);
+        var person = (await _people.GetAsync(page.SelectedPersonId!.Value))!;
         Assert.Equal(("Ada Lovelace", "Lead analyst"), (person.Name, person.Role));
         Assert.Equal(2, page.HistoryItemCount);
     });
@@ -103,7 +103,7 @@ public sealed class PeopleAccountsPagesTests : IDisposable
         await page.SaveForTestAsync();
         page.SetEditorForTest("Mail", "ada.lovelace", "https://mail.example.org", "Work mail");
         await page.SaveForTestAsync();
-        var account = await _accounts.GetAsync(page.SelectedAccountId!.Value);
+        var account = (await _accounts.GetAsync(page.SelectedAccountId!.Value))!;
         Assert.Equal("ada.lovelace", account.Login);
 
         await page.DeleteOrRestoreForTestAsync();
