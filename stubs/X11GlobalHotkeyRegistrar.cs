@@ -11,6 +11,7 @@ internal sealed class X11GlobalHotkeyRegistrar : IGlobalHotkeyRegistrar
 {
     private const string LibX11 = "libX11.so.6";
     private const int KeyPress = 2;
+    private const int GrabModeSync = 0;
     private const int GrabModeAsync = 1;
     private const uint ShiftMask = 1, LockMask = 2, ControlMask = 4, Mod1Mask = 8, Mod2Mask = 16, Mod4Mask = 64;
 
@@ -76,7 +77,7 @@ internal sealed class X11GlobalHotkeyRegistrar : IGlobalHotkeyRegistrar
             _grabRefused = false;
             foreach (uint variant in LockVariants)
             {
-                XGrabKey(_display, keyCode, modifiers | variant, _root, false, GrabModeAsync, GrabModeAsync);
+                XGrabKey(_display, keyCode, modifiers | variant, _root, false, GrabModeAsync, GrabModeSync);
             }
 
             XSync(_display, false);
@@ -156,6 +157,11 @@ internal sealed class X11GlobalHotkeyRegistrar : IGlobalHotkeyRegistrar
                         var key = Marshal.PtrToStructure<XKeyEvent>(xevent);
                         if (key.Type == KeyPress)
                         {
+                            // The press froze the keyboard under this grab; letting go of it
+                            // hands the releases still queued to the focused window, so its
+                            // idea of which modifiers are down stays right.
+                            XUngrabKeyboard(_display, IntPtr.Zero);
+                            XFlush(_display);
                             RaisePressed((byte)key.KeyCode, key.State & ~(LockMask | Mod2Mask));
                         }
                     }
@@ -237,6 +243,12 @@ internal sealed class X11GlobalHotkeyRegistrar : IGlobalHotkeyRegistrar
 
     [DllImport(LibX11)]
     private static extern int XSync(IntPtr display, bool discard);
+
+    [DllImport(LibX11)]
+    private static extern int XUngrabKeyboard(IntPtr display, IntPtr time);
+
+    [DllImport(LibX11)]
+    private static extern int XFlush(IntPtr display);
 
     [DllImport(LibX11)]
     private static extern int XPending(IntPtr display);
