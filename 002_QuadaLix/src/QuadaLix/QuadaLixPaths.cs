@@ -10,7 +10,6 @@ namespace QuadaLix;
 internal sealed class QuadaLixPaths
 {
     internal const string RootFolderName = "QuadaLix";
-    internal const string PreferencesFileName = "QuadaLix.preferences.json";
 
     internal QuadaLixPaths(string rootPath)
     {
@@ -29,7 +28,7 @@ internal sealed class QuadaLixPaths
     internal string DatabasePath => Files.DatabasePath;
     internal string KeyPath => Files.KeyPath;
     internal string RecoveryPath => Files.RecoveryPath;
-    internal string PreferencesPath => Path.Combine(Root, PreferencesFileName);
+    internal string PreferencesPath => Path.Combine(Root, PelriToPreferencesFile.FileName);
     internal string WorkRootPath { get; }
     internal string BackupWorkRootPath => Path.Combine(WorkRootPath, "backup");
     internal string RestoreWorkRootPath => Path.Combine(WorkRootPath, "restore");
