@@ -72,7 +72,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
     {
     }
 
-    internal QuadaLixTrayContext(IAccountClipboard? clipboard, IGlobalHotkeyRegistrar? hotkeyRegistrar, bool showWindow, IQuadaLixAutostartStore? autostart = null)
+    internal QuadaLixTrayContext(IAccountClipboard? clipboard, IGlobalHotkeyRegistrar? hotkeyRegistrar, bool showWindow, IQuadaLixAutostartStore? autostart = null, SelvaVelLicenseSession? license = null)
     {
         _autostart = autostart ?? QuadaLixAutostart.CreateProductStore();
         _paths = QuadaLixPaths.FromLocalAppData();
@@ -109,7 +109,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
         }
 
         Task.Run(() => _vaultDatabase.InitializeAsync()).GetAwaiter().GetResult();
-        _form = new QuadaLixMainForm(BackupContext, RestoreContext, RebuildSearchIndex, _personService, _noteService, _taskService, _meetingService, _computerService, _accountService, _accountSecretService, _searchService, _copySecret, ChooseHotkey, RequestShowTips, ToggleHelloProtection, ChooseAutoLock, BrowseBackupDestination, ShowStoredRecoveryCode, OpenWindowsHelloSettings, RefreshSettingsCards, _logger, PelriToResumeState.FromPreferences(_preferences), SaveResumeState);
+        _form = new QuadaLixMainForm(BackupContext, RestoreContext, RebuildSearchIndex, _personService, _noteService, _taskService, _meetingService, _computerService, _accountService, _accountSecretService, _searchService, _copySecret, ChooseHotkey, RequestShowTips, ToggleHelloProtection, ChooseAutoLock, BrowseBackupDestination, ShowStoredRecoveryCode, OpenWindowsHelloSettings, RefreshSettingsCards, _logger, PelriToResumeState.FromPreferences(_preferences), SaveResumeState, license);
         _form.ApplyBackupDestination(BackupDestinationGuard.Resolve(_preferences.BackupDestinationPath));
         _form.SetupRestoreChosen += HandleSetupRestore;
         _form.SetupCreateChosen += HandleSetupCreate;
@@ -606,7 +606,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
         string? emptyMessage = null;
         try
         {
-            var accounts = await _accountService.ListAsync(includeArchived: false, CancellationToken.None);
+            var accounts = await _accountService.ListAsync(includeDeleted: false, CancellationToken.None);
             var carrying = await _accountSecretService.ListAccountIdsWithSecretsAsync(CancellationToken.None);
             entries = AccountSecretEntries.Build(accounts, carrying);
             if (entries.Count == 0)
