@@ -132,7 +132,8 @@ internal sealed class QuadaLixMainForm : Form
         settings.WindowsHelloSettingsRequested += openWindowsHelloSettings;
         settings.RestoreHintDismissed += () => RestoreHintDismissed?.Invoke();
         settings.StartWithWindowsChosen += enabled => StartWithWindowsChosen?.Invoke(enabled);
-        settings.DarkThemeChosen += ChooseDarkTheme;
+        // The Settings choice overrides the Windows app theme until that theme changes.
+        settings.DarkThemeChosen += ApplyTheme;
 
         _buyPill = new Button
         {
@@ -465,12 +466,6 @@ internal sealed class QuadaLixMainForm : Form
         {
             SetupPathContinueRequested?.Invoke();
         }
-    }
-
-    private void ChooseDarkTheme(bool isDark)
-    {
-        PelriToTheme.ChooseDarkTheme(isDark);
-        ApplyTheme(isDark);
     }
 
     private void ShowLicenseDialog()
