@@ -1,4 +1,5 @@
 // Namespaces that the files use across each other without a using of their own.
+global using PelriTo.Client.Shared;
 global using PelriTo.Local;
 global using PelriTo.Server;
 global using PelriTo.Server.Models.Vault;
@@ -7,6 +8,8 @@ global using PelriTo.Server.Services.Backup;
 global using PelriTo.Server.Services.Vault;
 global using QuadaLix;
 global using QuadaLix.App.UI.PelriTo;
+global using QuadaLix.Controls.Pages;
+global using QuadaLix.UI;
 global using QuadaLix.UI.Forms;
 global using QuadaLix.Kernel;
 global using SelvaVel.License;

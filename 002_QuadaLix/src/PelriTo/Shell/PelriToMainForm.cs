@@ -1,4 +1,3 @@
-using QuadaLix.App.UI.PelriTo;
 using Microsoft.Extensions.Logging;
 using PelriTo.Server.Logging;
 using PelriTo.Server.Models;

@@ -1,8 +1,4 @@
 using Microsoft.Extensions.Logging;
-using PelriTo.Client.Shared;
-using QuadaLix.App.UI.PelriTo;
-using QuadaLix.Controls.Pages;
-using QuadaLix.UI;
 
 namespace PelriTo.Server;
 
@@ -247,7 +243,7 @@ internal sealed class PelriToMainShell : UserControl, IPelriToThemedPage
         }
     }
 
-    private Func<T, bool> ConfirmDelete<T>(string noun, Func<T, string> name)
+    private Func<T, bool> ConfirmDelete<T>(string noun, Func<T, string?> name)
         => record => PelriToPageChrome.Confirm(FindForm() ?? (IWin32Window)this, "Delete " + noun, $"Delete {noun} '{name(record)}'?", _palette);
 
     private sealed record ShellPage(

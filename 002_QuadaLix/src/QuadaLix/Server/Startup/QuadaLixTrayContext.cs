@@ -475,7 +475,6 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
         using var dialog = new FolderBrowserDialog
         {
             Description = "Choose a folder for QuadaLix backups",
-            UseDescriptionForTitle = true,
             SelectedPath = Directory.Exists(current) ? current : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
         };
         if (dialog.ShowDialog(_form) != DialogResult.OK)
