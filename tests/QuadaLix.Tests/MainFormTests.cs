@@ -1,4 +1,9 @@
 using System.Diagnostics;
+using PelriTo.Server;
+using PelriTo.Server.Models.Vault;
+using PelriTo.Server.Services;
+using PelriTo.Server.UI;
+using QuadaLix.App.UI.PelriTo;
 
 namespace QuadaLix.Tests;
 
@@ -193,7 +198,7 @@ public sealed class MainFormTests : IDisposable
         while (!condition())
         {
             Assert.Empty(_unexpectedDialogs);
-            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(90), "timed out");
+            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(60), "timed out");
             Application.DoEvents();
             Thread.Sleep(10);
         }
