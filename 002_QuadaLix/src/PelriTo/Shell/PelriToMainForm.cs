@@ -158,7 +158,7 @@ internal sealed class QuadaLixMainForm : Form
         _setupForkRow.Controls.Add(_setupCreateButton);
         _setupForkRow.Controls.Add(_setupRestoreButton);
         _setupHelloCheck = new CheckBox { AutoSize = true, Text = PelriToHelloProtectionCard.ProtectionCheckboxText, Margin = new Padding(0, 0, 0, PelriToSpacing.MD) };
-        _setupDestinationCard = new PelriToBackupDestinationCard { Dock = DockStyle.None, Margin = new Padding(0, 0, 0, PelriToSpacing.MD) };
+        _setupDestinationCard = new PelriToBackupDestinationCard { Margin = new Padding(0, 0, 0, PelriToSpacing.MD) };
         _setupDestinationCard.ApplySetupMode(true);
         _setupDestinationCard.BrowseRequested += () => SetupBrowseBackupDestinationRequested?.Invoke();
         _setupContinueButton = PelriToPageLayout.CreateButton("C&ontinue", (_, _) => ContinueSetupStep());
@@ -442,7 +442,14 @@ internal sealed class QuadaLixMainForm : Form
         _chrome.Visible = ShellActive && _license is { ShowBuyPill: true };
         if (ShellActive && Visible)
         {
-            _ = _shell.ResumeAsync();
+            // After the tray context's current step, which may still lock the vault it has just set up.
+            BeginInvoke(() =>
+            {
+                if (ShellActive)
+                {
+                    _ = _shell.ShowCurrentAsync();
+                }
+            });
         }
     }
 
@@ -515,6 +522,7 @@ internal sealed class QuadaLixMainForm : Form
             RowCount = rows.Length,
             Padding = new Padding(96, 72, 96, 24)
         };
+        surface.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
         foreach (var row in rows)
         {
             surface.RowStyles.Add(new RowStyle(SizeType.AutoSize));

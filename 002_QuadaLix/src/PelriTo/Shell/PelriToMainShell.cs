@@ -78,6 +78,7 @@ internal sealed class PelriToMainShell : UserControl, IPelriToThemedPage
             Margin = new Padding(0),
             Padding = new Padding(PelriToSpacing.SM)
         };
+        _navColumn.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
         foreach (var definition in PelriToDestinationCatalog.All)
         {
             var destination = definition.Destination;
@@ -172,24 +173,25 @@ internal sealed class PelriToMainShell : UserControl, IPelriToThemedPage
         SaveResumeState();
     }
 
-    /// <summary>Opens the remembered destination and its record, once, when the shell is first shown.</summary>
-    internal async Task ResumeAsync()
+    /// <summary>
+    /// Each time the shell is shown: the first time the remembered destination and its record, later the
+    /// current page again, which loads it if it could not load before (the vault was locked).
+    /// </summary>
+    internal Task ShowCurrentAsync()
     {
-        if (_resumed)
+        if (!_resumed)
         {
-            return;
-        }
-
-        _resumed = true;
-        foreach (var destination in PelriToResumeState.RecordDestinations)
-        {
-            if (_resumeState.TakeRecordToRestore(destination) is long recordId)
+            _resumed = true;
+            foreach (var destination in PelriToResumeState.RecordDestinations)
             {
-                _pendingRecords[destination] = recordId;
+                if (_resumeState.TakeRecordToRestore(destination) is long recordId)
+                {
+                    _pendingRecords[destination] = recordId;
+                }
             }
         }
 
-        await NavigateToAndInitializeAsync(_resumeState.RememberedDestination ?? PelriToDestinationCatalog.All[0].Destination, CancellationToken.None);
+        return NavigateToAndInitializeAsync(_current ?? _resumeState.RememberedDestination ?? PelriToDestinationCatalog.All[0].Destination, CancellationToken.None);
     }
 
     /// <summary>
