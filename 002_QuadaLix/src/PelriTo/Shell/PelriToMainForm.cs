@@ -400,12 +400,10 @@ internal sealed class QuadaLixMainForm : Form
     /// <summary>The licence reminder, at most once a day, when the user opens or unlocks the vault on purpose.</summary>
     internal void OfferLicenseReminderIfUnlocked(bool isLocked)
     {
-        if (isLocked || _license is null || !_license.TryOfferReminder(QuadaLixLicenseMoment.UnlockedOnPurpose))
+        if (_license is not null && SelvaVelLicenseDialog.OfferReminder(this, _license, ProductTitle, isLocked))
         {
-            return;
+            ApplyLicenseState();
         }
-
-        ShowLicenseDialog();
     }
 
     protected override void OnVisibleChanged(EventArgs e)
@@ -481,11 +479,7 @@ internal sealed class QuadaLixMainForm : Form
             return;
         }
 
-        using (var dialog = new SelvaVelLicenseDialog(_license, ProductTitle))
-        {
-            dialog.ShowDialog(this);
-        }
-
+        SelvaVelLicenseDialog.Open(this, _license, ProductTitle);
         ApplyLicenseState();
     }
 

@@ -1642,7 +1642,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
 
     private static void RestartCurrentExecutable()
     {
-        var executablePath = Environment.ProcessPath ?? Application.ExecutablePath;
+        var executablePath = Application.ExecutablePath;
         Process.Start(QuadaLixSingleInstance.CreateRestoreRestartStartInfo(executablePath));
     }
 
