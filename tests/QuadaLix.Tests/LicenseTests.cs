@@ -25,7 +25,7 @@ public sealed class LicenseTests
     private readonly AsymmetricCipherKeyPair _keys = NewKeyPair();
 
     [Fact]
-    public void ReminderShowsOnceADayAtAnUnlockedOpenAndNeverWhileLocked()
+    public void ReminderShowsOnceADayAtAnUnlockedOpenAndNeverWhileLocked() => UiThread.Run(() =>
     {
         var store = new MemoryLicenseStore();
         var now = Today;
@@ -44,7 +44,7 @@ public sealed class LicenseTests
 
         now = Today.AddDays(1);
         Assert.True(ShowReminder(session, out _, out _));
-    }
+    });
 
     [Fact]
     public void ReminderWaitsForADeliberateMomentAndAnEndedTrialOrExpiredLicence()
@@ -72,7 +72,7 @@ public sealed class LicenseTests
     }
 
     [Fact]
-    public void PastedPaidCodeIsCompactedSavedAndClosesTheDialog()
+    public void PastedPaidCodeIsCompactedSavedAndClosesTheDialog() => UiThread.Run(() =>
     {
         var store = new MemoryLicenseStore();
         var session = Session(store);
@@ -86,10 +86,10 @@ public sealed class LicenseTests
         Assert.Equal(new LicenseStoreWrite(SelvaVelLicenseInfo.LicKeyValueName, code), Assert.Single(store.Writes));
         Assert.Equal(SelvaVelLicenseState.PaidInDate, session.State);
         Assert.False(session.ShowBuyPill);
-    }
+    });
 
     [Fact]
-    public void PastedExpiredCodeIsSavedAndTheDialogOffersRenewal()
+    public void PastedExpiredCodeIsSavedAndTheDialogOffersRenewal() => UiThread.Run(() =>
     {
         var store = new MemoryLicenseStore();
         var session = Session(store);
@@ -103,10 +103,10 @@ public sealed class LicenseTests
         Assert.Equal(SelvaVelLicenseInfo.AcquireRenewCaption, dialog.AcquireText);
         Assert.Single(store.Writes);
         Assert.True(session.ShowBuyPill);
-    }
+    });
 
     [Fact]
-    public void RefusedCodesShowTheInvalidMessageAndLeaveTheStoreUnwritten()
+    public void RefusedCodesShowTheInvalidMessageAndLeaveTheStoreUnwritten() => UiThread.Run(() =>
     {
         var store = new MemoryLicenseStore();
         using var dialog = new SelvaVelLicenseDialog(Session(store), "QuadaLix");
@@ -133,10 +133,10 @@ public sealed class LicenseTests
         Assert.Equal(SelvaVelLicensePasteResult.Empty, dialog.SubmitCode());
         Assert.Equal(DialogResult.OK, dialog.DialogResult);
         Assert.Empty(store.Writes);
-    }
+    });
 
     [Fact]
-    public void CodeTheStoreCannotSaveShowsTheSaveFailedMessage()
+    public void CodeTheStoreCannotSaveShowsTheSaveFailedMessage() => UiThread.Run(() =>
     {
         using var dialog = new SelvaVelLicenseDialog(Session(new UnwritableLicenseStore()), "QuadaLix");
 
@@ -145,7 +145,7 @@ public sealed class LicenseTests
         Assert.Equal(SelvaVelLicensePasteResult.SaveFailed, dialog.SubmitCode());
         Assert.Equal(SelvaVelLicenseInfo.SaveFailedMessage, dialog.StatusText);
         Assert.Equal(DialogResult.None, dialog.DialogResult);
-    }
+    });
 
     private SelvaVelLicenseSession Session(ISelvaVelLicenseStore store) =>
         new(store, offersReminder: true, PublicKey(_keys), () => NowUnix, () => Today);

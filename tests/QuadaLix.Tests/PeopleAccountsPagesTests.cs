@@ -42,7 +42,7 @@ public sealed class PeopleAccountsPagesTests : IDisposable
 
     public void Dispose()
     {
-        _copySecret.Dispose();
+        UiThread.Run(_copySecret.Dispose);
         _database.Dispose();
         Directory.Delete(_folder, recursive: true);
     }
@@ -234,29 +234,19 @@ public sealed class PeopleAccountsPagesTests : IDisposable
         form.Show();
     }
 
-    /// <summary>Runs <paramref name="test"/> on this thread under the WinForms context, pumping messages until it ends.</summary>
-    private static void OnUiThread(Func<Task> test)
+    /// <summary>Runs <paramref name="test"/> on the UI thread, then closes the forms it left open.</summary>
+    private static void OnUiThread(Func<Task> test) => UiThread.Run(async () =>
     {
-        var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         try
         {
-            var task = test();
-            while (!task.IsCompleted)
-            {
-                Application.DoEvents();
-                Thread.Sleep(2);
-            }
-
-            task.GetAwaiter().GetResult();
+            await test();
         }
         finally
         {
             foreach (var form in Application.OpenForms.Cast<Form>().ToArray())
                 form.Dispose();
-            SynchronizationContext.SetSynchronizationContext(previous);
         }
-    }
+    });
 }
 
 /// <summary>The Settings cards, the recovery code and restore dialogs and the help window, each shown on its own.</summary>
@@ -264,7 +254,7 @@ public sealed class PeopleAccountsPagesTests : IDisposable
 public sealed class SettingsCardsAndDialogsTests
 {
     [Fact]
-    public void HotkeyCardChoosesACombinationOrOffShowsARefusalAndChoosesTheTheme()
+    public void HotkeyCardChoosesACombinationOrOffShowsARefusalAndChoosesTheTheme() => UiThread.Run(() =>
     {
         using var form = Host(new PelriToHotkeyPreferenceCard(), out var card);
         var chosen = new List<GlobalHotkeyCombination?>();
@@ -288,10 +278,10 @@ public sealed class SettingsCardsAndDialogsTests
         card.PerformThemeChoiceClick(isDark: true);
         Assert.Equal(new[] { true }, dark);
         Assert.True(card.SelectedIsDarkTheme);
-    }
+    });
 
     [Fact]
-    public void StartWithWindowsCardRaisesOnlyTheUsersChoice()
+    public void StartWithWindowsCardRaisesOnlyTheUsersChoice() => UiThread.Run(() =>
     {
         using var form = Host(new QuadaLixStartWithWindowsCard(), out var card);
         var chosen = new List<bool>();
@@ -301,10 +291,10 @@ public sealed class SettingsCardsAndDialogsTests
 
         PelriToPageTheme.ControlsOfType<CheckBox>(card).Single().Checked = false;
         Assert.Equal(new[] { false }, chosen);
-    }
+    });
 
     [Fact]
-    public void RecoveryCodeRevealDialogShowsTheCodeAndAnswersOkForISavedIt()
+    public void RecoveryCodeRevealDialogShowsTheCodeAndAnswersOkForISavedIt() => UiThread.Run(() =>
     {
         using var dialog = new RecoveryCodeRevealDialog("ABCD-EFGH-JKLM-NPQR");
         dialog.Shown += (_, _) => dialog.BeginInvoke(() => dialog.AcceptButton.PerformClick());
@@ -314,10 +304,10 @@ public sealed class SettingsCardsAndDialogsTests
 
         using var view = new RecoveryCodeViewDialog("ABCD-EFGH-JKLM-NPQR");
         Assert.Equal("ABCD-EFGH-JKLM-NPQR", view.RecoveryCodeText);
-    }
+    });
 
     [Fact]
-    public void RestorePassphraseDialogHandsThePassphraseOverOnce()
+    public void RestorePassphraseDialogHandsThePassphraseOverOnce() => UiThread.Run(() =>
     {
         using var dialog = new RestorePassphraseDialog();
         dialog.Shown += (_, _) => dialog.BeginInvoke(() =>
@@ -328,17 +318,17 @@ public sealed class SettingsCardsAndDialogsTests
         Assert.Equal(DialogResult.OK, dialog.ShowDialog());
         Assert.Equal("ABCD-EFGH-JKLM-NPQR", dialog.TakePassphrase());
         Assert.Equal(string.Empty, dialog.TakePassphrase());
-    }
+    });
 
     [Fact]
-    public void HowItWorksOpensTheOverviewOrTheNamedTopic()
+    public void HowItWorksOpensTheOverviewOrTheNamedTopic() => UiThread.Run(() =>
     {
         using var overview = QuadaLixHowItWorksForm.LoadTopic(null);
         using var hello = QuadaLixHowItWorksForm.LoadTopic("pelrito-hello");
         Assert.Equal("What QuadaLix keeps", overview.TopicTitle);
         Assert.Contains("Windows Hello", hello.TopicText);
         Assert.NotEqual(overview.TopicText, hello.TopicText);
-    }
+    });
 
     private static Form Host<T>(T control, out T hosted) where T : Control
     {

@@ -38,7 +38,7 @@ public sealed class RecordPagesTests : IDisposable
         _tasks = new VaultTaskService(_database, new VaultTaskRepository(), journal, _search);
         _meetings = new MeetingService(_database, new MeetingRepository(), new MeetingRelationshipRepository(), journal, _search, TimeProvider.System);
         _computers = new ComputerService(_database, new ComputerRepository(), journal, _search);
-        Assert.True(_database.CreateNewVaultAsync().GetAwaiter().GetResult().Ready);
+        Assert.True(Task.Run(() => _database.CreateNewVaultAsync()).GetAwaiter().GetResult().Ready);
     }
 
     public void Dispose()
@@ -282,36 +282,8 @@ public sealed class RecordPagesTests : IDisposable
         Assert.False(page.RetryVisible);
     });
 
-    /// <summary>
-    /// Runs <paramref name="body"/> on this thread inside a WinForms message loop, so every await comes
-    /// back to the thread that owns the controls, as it does in the program; paint errors fail the test.
-    /// </summary>
-    private static void OnUi(Func<Task> body)
-    {
-        var previous = SynchronizationContext.Current;
-        var failures = new List<Exception>();
-        ThreadExceptionEventHandler onThreadException = (_, e) => failures.Add(e.Exception);
-        Application.ThreadException += onThreadException;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        try
-        {
-            var work = body();
-            var deadline = DateTime.UtcNow.AddMinutes(2);
-            while (!work.IsCompleted && DateTime.UtcNow < deadline)
-            {
-                Application.DoEvents();
-                Thread.Sleep(2);
-            }
-            Assert.True(work.IsCompleted, "The page did not finish within two minutes.");
-            work.GetAwaiter().GetResult();
-            Assert.Empty(failures);
-        }
-        finally
-        {
-            Application.ThreadException -= onThreadException;
-            SynchronizationContext.SetSynchronizationContext(previous);
-        }
-    }
+    /// <summary>Runs <paramref name="body"/> on the UI thread, so every await comes back to the thread that owns the controls, as it does in the program; paint errors fail the test.</summary>
+    private static void OnUi(Func<Task> body) => UiThread.Run(body);
 
     private static Form Host(Control page)
     {

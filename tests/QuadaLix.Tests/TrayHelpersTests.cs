@@ -59,7 +59,7 @@ public sealed class TrayHelpersTests : IDisposable
     }
 
     [Fact]
-    public async Task CopiedSecretIsClearedLaterUnlessAnotherProgramReplacedIt()
+    public void CopiedSecretIsClearedLaterUnlessAnotherProgramReplacedIt() => UiThread.Run(async () =>
     {
         var (accounts, secrets) = await OpenVaultAsync();
         var bank = await CreateAccountAsync(accounts, secrets, "Bank", "Blue-Harbor-42-Quiet!");
@@ -75,10 +75,10 @@ public sealed class TrayHelpersTests : IDisposable
         Clipboard.SetText("pasted by another program");
         await Task.Delay(900);
         Assert.Equal("pasted by another program", Clipboard.GetText());
-    }
+    });
 
     [Fact]
-    public async Task CopyFailsWithoutTouchingTheClipboardWhenTheSecretCannotBeRead()
+    public void CopyFailsWithoutTouchingTheClipboardWhenTheSecretCannotBeRead() => UiThread.Run(async () =>
     {
         var (accounts, secrets) = await OpenVaultAsync();
         var bank = await CreateAccountAsync(accounts, secrets, "Bank", "Blue-Harbor-42-Quiet!");
@@ -95,7 +95,7 @@ public sealed class TrayHelpersTests : IDisposable
         _database!.Lock();
         Assert.False(await controller.TryCopyAsync(bank));
         Assert.Equal("what the user had", Clipboard.GetText());
-    }
+    });
 
     [Fact]
     public async Task PickerEntriesAreTheLiveAccountsWithASecretAndTheFilterKeepsMatches()
@@ -159,7 +159,7 @@ public sealed class TrayHelpersTests : IDisposable
     }
 
     [Fact]
-    public void HotkeyChangesAreAppliedAndATakenCombinationIsRefused()
+    public void HotkeyChangesAreAppliedAndATakenCombinationIsRefused() => UiThread.Run(() =>
     {
         using var otherProgram = new X11GlobalHotkeyRegistrar();
         Assert.True(otherProgram.TryRegister(1, GlobalHotkeyCatalog.For(GlobalHotkeyCombination.CtrlShiftF9)));
@@ -178,10 +178,10 @@ public sealed class TrayHelpersTests : IDisposable
 
         Assert.True(hotkey.Disable().IsDisabled);
         Assert.True(otherProgram.TryRegister(2, GlobalHotkeyCatalog.For(GlobalHotkeyCombination.CtrlShiftSpace)));
-    }
+    });
 
     [Fact]
-    public void AHotkeyTheSystemRefusesAtStartIsUnavailableNotACrash()
+    public void AHotkeyTheSystemRefusesAtStartIsUnavailableNotACrash() => UiThread.Run(() =>
     {
         using var otherProgram = new X11GlobalHotkeyRegistrar();
         Assert.True(otherProgram.TryRegister(1, GlobalHotkeyCatalog.For(GlobalHotkeyCombination.CtrlShiftF9)));
@@ -191,8 +191,9 @@ public sealed class TrayHelpersTests : IDisposable
 
         Assert.Equal(GlobalHotkeyRegistrationStatus.Unavailable, taken.State.Status);
         Assert.Equal(GlobalHotkeyRegistrationStatus.Unavailable, withoutUser32.State.Status);
-        Assert.Equal(GlobalHotkeyRegistrationStatus.Disabled, new GlobalHotkeyController(new X11GlobalHotkeyRegistrar(), GlobalHotkeyCatalog.Default, enabled: false).State.Status);
-    }
+        using var off = new GlobalHotkeyController(new X11GlobalHotkeyRegistrar(), GlobalHotkeyCatalog.Default, enabled: false);
+        Assert.Equal(GlobalHotkeyRegistrationStatus.Disabled, off.State.Status);
+    });
 
     [Fact]
     public void IdleTimeGrowsWhileNobodyTypes()

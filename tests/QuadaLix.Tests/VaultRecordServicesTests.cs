@@ -35,7 +35,7 @@ public sealed class VaultRecordServicesTests : IDisposable
         _computers = new ComputerService(_database, new ComputerRepository(), journal, _search);
         _accounts = new AccountService(_database, new AccountRepository(), journal, _search);
         _secrets = new AccountSecretService(_database, new AccountRepository(), new AccountSecretRepository(), journal);
-        Assert.True(_database.CreateNewVaultAsync().GetAwaiter().GetResult().Ready);
+        Assert.True(Task.Run(() => _database.CreateNewVaultAsync()).GetAwaiter().GetResult().Ready);
     }
 
     public void Dispose()
