@@ -221,12 +221,6 @@ internal sealed class QuadaLixMainForm : Form
 
     internal PelriToMainShell Shell => _shell;
 
-    internal string SetupBusyText => _setupBusyLabel.Text;
-
-    internal string UnlockStatusText => _unlockStatusLabel.Text;
-
-    internal bool BuyPillShown => ShellActive && _license is { ShowBuyPill: true };
-
     private bool ShellActive => !VaultSetupActive && !VaultLockedActive;
 
     internal void ApplyBackupDestination(string path)
