@@ -10,7 +10,9 @@ namespace QuadaLix.Tests;
 /// <summary>
 /// The jobs the main form routes, through the tray context as Program starts it, on a new vault in a temp
 /// folder (LocalApplicationData points there). Modal dialogs are answered by a timer: the recovery code
-/// reveal with OK; any other modal window is closed and fails the test.
+/// reveal with OK; any other modal window of this thread is closed and fails the test. Awaits come back to this
+/// thread through a control made here: Mono's WindowsFormsSynchronizationContext posts to the thread that used it
+/// first, which can be another test class's, so it is kept from installing itself while these tests run.
 /// </summary>
 public sealed class MainFormTests : IDisposable
 {
@@ -18,6 +20,8 @@ public sealed class MainFormTests : IDisposable
     private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     private readonly string? _hello = Environment.GetEnvironmentVariable("QUADALIX_HELLO");
     private readonly SynchronizationContext? _context = SynchronizationContext.Current;
+    private readonly bool _autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
+    private readonly Control _thisThread = new();
     private readonly List<string> _unexpectedDialogs = [];
     private readonly System.Windows.Forms.Timer _dialogs = new() { Interval = 100 };
 
@@ -25,10 +29,12 @@ public sealed class MainFormTests : IDisposable
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_folder, "data"));
         Environment.SetEnvironmentVariable("QUADALIX_HELLO", null);
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        _ = _thisThread.Handle;
+        SynchronizationContext.SetSynchronizationContext(new ThisThreadContext(_thisThread));
         _dialogs.Tick += (_, _) =>
         {
-            foreach (var open in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
+            foreach (var open in Application.OpenForms.Cast<Form>().Where(form => form.Modal && !form.InvokeRequired).ToList())
             {
                 if (open is not RecoveryCodeRevealDialog)
                 {
@@ -46,7 +52,9 @@ public sealed class MainFormTests : IDisposable
     public void Dispose()
     {
         _dialogs.Dispose();
+        _thisThread.Dispose();
         SynchronizationContext.SetSynchronizationContext(_context);
+        WindowsFormsSynchronizationContext.AutoInstall = _autoInstall;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
         Environment.SetEnvironmentVariable("QUADALIX_HELLO", _hello);
         Directory.Delete(_folder, recursive: true);
@@ -202,5 +210,14 @@ public sealed class MainFormTests : IDisposable
             Application.DoEvents();
             Thread.Sleep(10);
         }
+    }
+
+    private sealed class ThisThreadContext(Control anchor) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => anchor.BeginInvoke(d, state);
+
+        public override void Send(SendOrPostCallback d, object? state) => anchor.Invoke(d, state);
+
+        public override SynchronizationContext CreateCopy() => this;
     }
 }
