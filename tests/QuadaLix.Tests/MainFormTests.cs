@@ -102,7 +102,7 @@ public sealed class MainFormTests : IDisposable
         var form = (QuadaLixMainForm)tray.MainForm!;
         CreateVaultThroughSetup(form);
         var shell = form.Shell;
-        PumpUntil(() => shell.CurrentDestination == PelriToDestination.Notes);
+        PumpUntil(() => shell.CurrentDestination == PelriToDestination.Notes && Loaded(shell.NotesPage, "No notes yet"));
         shell.NotesPage.BeginNewForTest();
         shell.NotesPage.SetEditorForTest("Router passwords", "The router sits under the desk.");
         Wait(shell.NotesPage.SaveForTestAsync());
@@ -129,7 +129,7 @@ public sealed class MainFormTests : IDisposable
             var form = (QuadaLixMainForm)tray.MainForm!;
             CreateVaultThroughSetup(form);
             Click(form, "Tasks");
-            PumpUntil(() => form.Shell.CurrentDestination == PelriToDestination.Tasks);
+            PumpUntil(() => form.Shell.CurrentDestination == PelriToDestination.Tasks && Loaded(form.Shell.TasksPage, "No tasks yet"));
             form.Shell.TasksPage.BeginNewForTest();
             form.Shell.TasksPage.SetEditorForTest("Renew the domain", "Before May.", VaultTaskStatus.Open, null);
             Wait(form.Shell.TasksPage.SaveForTestAsync());
@@ -182,6 +182,9 @@ public sealed class MainFormTests : IDisposable
 
     private static Button? FindButton(Control root, string text)
         => All(root).OfType<Button>().FirstOrDefault(button => button.Text == text && button.Visible);
+
+    /// <summary>The page's first load has finished: its list says it is empty.</summary>
+    private static bool Loaded(Control page, string emptyList) => All(page).OfType<Label>().Any(label => label.Visible && label.Text.StartsWith(emptyList, StringComparison.Ordinal));
 
     private static T? Find<T>(Control root) where T : Control => All(root).OfType<T>().FirstOrDefault();
 
