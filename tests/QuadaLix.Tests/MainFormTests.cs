@@ -10,28 +10,20 @@ namespace QuadaLix.Tests;
 /// <summary>
 /// The jobs the main form routes, through the tray context as Program starts it, on a new vault in a temp
 /// folder (LocalApplicationData points there). Modal dialogs are answered by a timer: the recovery code
-/// reveal with OK; any other modal window of this thread is closed and fails the test. Awaits come back to this
-/// thread through a control made here: Mono's WindowsFormsSynchronizationContext posts to the thread that used it
-/// first, which can be another test class's, so it is kept from installing itself while these tests run.
+/// reveal with OK; any other modal window is closed and fails the test. All of it runs on the tests' UI thread.
 /// </summary>
 public sealed class MainFormTests : IDisposable
 {
     private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "quadalix-shell-" + Guid.NewGuid().ToString("N"))).FullName;
     private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     private readonly string? _hello = Environment.GetEnvironmentVariable("QUADALIX_HELLO");
-    private readonly SynchronizationContext? _context = SynchronizationContext.Current;
-    private readonly bool _autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
-    private readonly Control _thisThread = new();
     private readonly List<string> _unexpectedDialogs = [];
-    private readonly System.Windows.Forms.Timer _dialogs = new() { Interval = 100 };
+    private readonly System.Windows.Forms.Timer _dialogs = UiThread.Run(() => new System.Windows.Forms.Timer { Interval = 100 });
 
     public MainFormTests()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_folder, "data"));
         Environment.SetEnvironmentVariable("QUADALIX_HELLO", null);
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        _ = _thisThread.Handle;
-        SynchronizationContext.SetSynchronizationContext(new ThisThreadContext(_thisThread));
         _dialogs.Tick += (_, _) =>
         {
             foreach (var open in Application.OpenForms.Cast<Form>().Where(form => form.Modal && !form.InvokeRequired).ToList())
@@ -44,24 +36,21 @@ public sealed class MainFormTests : IDisposable
                 open.DialogResult = open is RecoveryCodeRevealDialog ? DialogResult.OK : DialogResult.Cancel;
             }
         };
-        _dialogs.Start();
+        UiThread.Run(_dialogs.Start);
     }
 
     private string BackupFolder => Path.Combine(_folder, "backups");
 
     public void Dispose()
     {
-        _dialogs.Dispose();
-        _thisThread.Dispose();
-        SynchronizationContext.SetSynchronizationContext(_context);
-        WindowsFormsSynchronizationContext.AutoInstall = _autoInstall;
+        UiThread.Run(_dialogs.Dispose);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
         Environment.SetEnvironmentVariable("QUADALIX_HELLO", _hello);
         Directory.Delete(_folder, recursive: true);
     }
 
     [Fact]
-    public void SetupCreateMakesTheVaultAndWritesTheFirstBackup()
+    public void SetupCreateMakesTheVaultAndWritesTheFirstBackup() => UiThread.Run(() =>
     {
         using var tray = StartTray();
         var form = (QuadaLixMainForm)tray.MainForm!;
@@ -73,10 +62,10 @@ public sealed class MainFormTests : IDisposable
         Assert.True(form.Shell.Visible);
         Assert.Single(Directory.GetFiles(BackupFolder));
         Assert.Empty(_unexpectedDialogs);
-    }
+    });
 
     [Fact]
-    public void LockNowLocksAndWindowsHelloUnlocks()
+    public void LockNowLocksAndWindowsHelloUnlocks() => UiThread.Run(() =>
     {
         Environment.SetEnvironmentVariable("QUADALIX_HELLO", "usable");
         using var tray = StartTray();
@@ -93,10 +82,10 @@ public sealed class MainFormTests : IDisposable
         Assert.True(form.VaultLockedActive);
         Assert.False(form.Shell.Visible);
         Assert.Empty(_unexpectedDialogs);
-    }
+    });
 
     [Fact]
-    public void SearchResultOpensTheRecordOnItsPage()
+    public void SearchResultOpensTheRecordOnItsPage() => UiThread.Run(() =>
     {
         using var tray = StartTray();
         var form = (QuadaLixMainForm)tray.MainForm!;
@@ -118,10 +107,10 @@ public sealed class MainFormTests : IDisposable
 
         Assert.Equal(PelriToDestination.Notes, shell.CurrentDestination);
         Assert.Equal(noteId, shell.NotesPage.SelectedNoteId);
-    }
+    });
 
     [Fact]
-    public void TheLastPageAndRecordComeBackAtTheNextStart()
+    public void TheLastPageAndRecordComeBackAtTheNextStart() => UiThread.Run(() =>
     {
         long? taskId;
         using (var tray = StartTray())
@@ -146,7 +135,7 @@ public sealed class MainFormTests : IDisposable
             Assert.False(form.VaultSetupActive);
             PumpUntil(() => form.Shell.CurrentDestination == PelriToDestination.Tasks && form.Shell.TasksPage.SelectedTaskId == taskId);
         }
-    }
+    });
 
     private QuadaLixTrayContext StartTray()
     {
@@ -213,14 +202,5 @@ public sealed class MainFormTests : IDisposable
             Application.DoEvents();
             Thread.Sleep(10);
         }
-    }
-
-    private sealed class ThisThreadContext(Control anchor) : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback d, object? state) => anchor.BeginInvoke(d, state);
-
-        public override void Send(SendOrPostCallback d, object? state) => anchor.Invoke(d, state);
-
-        public override SynchronizationContext CreateCopy() => this;
     }
 }
