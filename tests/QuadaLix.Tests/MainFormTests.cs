@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using PelriTo.Local;
 using PelriTo.Server;
 using PelriTo.Server.Models.Vault;
 using PelriTo.Server.Services;
@@ -67,11 +68,15 @@ public sealed class MainFormTests : IDisposable
     [Fact]
     public void LockNowLocksAndWindowsHelloUnlocks() => UiThread.Run(() =>
     {
-        Environment.SetEnvironmentVariable("QUADALIX_HELLO", "usable");
         using var tray = StartTray();
         var form = (QuadaLixMainForm)tray.MainForm!;
         CreateVaultThroughSetup(form);
-        // A Hello-wrapped vault is locked as setup ends.
+        // Only Windows Hello unlocks, so Lock now waits until Hello protects the vault; turning it on locks at once.
+        Assert.Null(FindButton(form, "&Lock now"));
+        Environment.SetEnvironmentVariable("QUADALIX_HELLO", "usable");
+        Click(form, "Settings");
+        PumpUntil(() => HelloCheck(form)?.Enabled == true);
+        HelloCheck(form)!.Checked = true;
         PumpUntil(() => form.VaultLockedActive);
 
         Click(form, "&Unlock with Windows Hello");
@@ -174,6 +179,9 @@ public sealed class MainFormTests : IDisposable
 
     /// <summary>The page's first load has finished: its list says it is empty.</summary>
     private static bool Loaded(Control page, string emptyList) => All(page).OfType<Label>().Any(label => label.Visible && label.Text.StartsWith(emptyList, StringComparison.Ordinal));
+
+    private static CheckBox? HelloCheck(Control root)
+        => All(root).OfType<CheckBox>().FirstOrDefault(check => check.Text == PelriToHelloProtectionCard.ProtectionCheckboxText && check.Visible);
 
     private static T? Find<T>(Control root) where T : Control => All(root).OfType<T>().FirstOrDefault();
 

@@ -230,7 +230,10 @@ internal sealed class QuadaLixMainForm : Form
     }
 
     internal void ApplyHelloState(HelloAvailabilityState availability, bool envelopeIsHello, VaultAutoLockInterval interval, bool showRestoreHint)
-        => _shell.SettingsPage.ApplyHelloState(availability, envelopeIsHello, interval, showRestoreHint);
+    {
+        _shell.ApplyHelloProtection(envelopeIsHello);
+        _shell.SettingsPage.ApplyHelloState(availability, envelopeIsHello, interval, showRestoreHint);
+    }
 
     internal void ApplyHotkeyState(GlobalHotkeyState state) => _shell.SettingsPage.ApplyHotkeyState(state);
 

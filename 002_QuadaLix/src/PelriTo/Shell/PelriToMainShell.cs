@@ -100,6 +100,7 @@ internal sealed class PelriToMainShell : UserControl, IPelriToThemedPage
         _lockButton = PelriToPageLayout.CreateButton("&Lock now", (_, _) => LockRequested?.Invoke());
         _lockButton.AutoSize = false;
         _lockButton.Dock = DockStyle.Top;
+        _lockButton.Visible = false;
         _navColumn.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         _navColumn.Controls.Add(_lockButton);
 
@@ -216,6 +217,9 @@ internal sealed class PelriToMainShell : UserControl, IPelriToThemedPage
 
         _saveResumeState(_current, records);
     }
+
+    /// <summary>Only Windows Hello unlocks the vault, so "Lock now" is offered only while Hello protects it.</summary>
+    internal void ApplyHelloProtection(bool envelopeIsHello) => _lockButton.Visible = envelopeIsHello;
 
     internal void ApplyVaultHealth(VaultHealthSnapshot snapshot)
     {
