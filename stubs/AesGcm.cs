@@ -37,7 +37,7 @@ internal sealed class AesGcm : IDisposable
         catch (InvalidCipherTextException exception)
         {
             plaintext.Clear();
-            throw new AuthenticationTagMismatchException(exception.Message);
+            throw new CryptographicException(exception.Message);
         }
 
         output.CopyTo(plaintext);
@@ -55,5 +55,3 @@ internal sealed class AesGcm : IDisposable
         return output;
     }
 }
-
-internal sealed class AuthenticationTagMismatchException(string message) : CryptographicException(message);

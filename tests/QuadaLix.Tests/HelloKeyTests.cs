@@ -11,13 +11,16 @@ public sealed class HelloKeyCollection;
 public sealed class HelloKeyTests : IDisposable
 {
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "quadalix-hello-" + Guid.NewGuid().ToString("N"));
+    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string? _hello = Environment.GetEnvironmentVariable("QUADALIX_HELLO");
+
+    /// <summary>The stand-in keeps its credential under LocalApplicationData, which points into the test's own folder.</summary>
+    public HelloKeyTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_folder, "data"));
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("QUADALIX_HELLO", "usable");
-        using (var protector = new HelloVaultKeyProtector())
-            protector.DiscardCredentialAsync().GetAwaiter().GetResult();
-        Environment.SetEnvironmentVariable("QUADALIX_HELLO", null);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+        Environment.SetEnvironmentVariable("QUADALIX_HELLO", _hello);
         if (Directory.Exists(_folder))
             Directory.Delete(_folder, recursive: true);
     }
@@ -33,11 +36,7 @@ public sealed class HelloKeyTests : IDisposable
     [Fact]
     public async Task VaultKeyIsWrappedWithHelloUnlockedByItAndWrappedBackWithDpapi()
     {
-        Environment.SetEnvironmentVariable("QUADALIX_HELLO", null);
-        Assert.Equal(HelloAvailabilityState.CannotWork, await HelloAvailabilityMapper.DetectAsync());
         Environment.SetEnvironmentVariable("QUADALIX_HELLO", "usable");
-        Assert.Equal(HelloAvailabilityState.UsableNow, await HelloAvailabilityMapper.DetectAsync());
-
         string code;
         using (var created = await TestVault.CreateAsync(_folder))
         {

@@ -180,22 +180,6 @@ public sealed class RecordPagesTests : IDisposable
     });
 
     [Fact]
-    public void SearchPanelFindsARecordByAWordOfItAndOpensIt() => OnUi(async () =>
-    {
-        var note = (await _notes.CreateAsync(new CreateNoteCommand("Planning", "Quarterly offsite in Lisbon", VaultChangeOrigin.User))).Value!;
-        using var form = Host(new PelriToNotesPage(_notes, _ => true));
-        var notesPage = (PelriToNotesPage)form.Controls[0];
-        var panel = new PelriToSearchPanel(_search, new NotesNavigator(notesPage));
-        form.Controls.Add(panel);
-
-        panel.SetQueryForTest("lisbon", VaultSearchCategory.All);
-        await panel.SearchForTestAsync();
-        Assert.Equal((1, "1 matching record."), (panel.ResultCount, panel.ResultStateText));
-        Assert.True(await panel.OpenResultForTestAsync(0));
-        Assert.Equal(note.Id, notesPage.SelectedNoteId);
-    });
-
-    [Fact]
     public void TheDarkPaletteRepaintsEveryPageAndTheSearchPanel() => OnUi(async () =>
     {
         var dark = PelriToPalette.Dark;

@@ -69,8 +69,8 @@ internal sealed class PelriToSearchPanel : UserControl, IPelriToThemedPage
         {
             Dock = DockStyle.Fill,
             BorderStyle = BorderStyle.FixedSingle,
-            AccessibleName = "Search People, Notes, Tasks, Meetings, Computers, and Accounts",
-            PlaceholderText = "Search People, Notes, Tasks, Meetings, Computers, and Accounts",
+            AccessibleName = "Search People, Notes, Tasks, Meetings, and Computers",
+            PlaceholderText = "Search People, Notes, Tasks, Meetings, and Computers",
             Margin = new Padding(0, 0, 8, 0),
             TabStop = true
         };

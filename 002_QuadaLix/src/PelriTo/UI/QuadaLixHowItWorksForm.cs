@@ -108,10 +108,6 @@ internal sealed class QuadaLixHowItWorksForm : Form
         PelriToTheme.ApplyImmersiveTitleBar(this);
     }
 
-    internal string TopicTitle => _topicList.SelectedItem as string ?? string.Empty;
-
-    internal string TopicText => _textBox.Text;
-
     /// <summary>A new help window open on <paramref name="topicId"/>; the caller shows and disposes it.</summary>
     internal static QuadaLixHowItWorksForm LoadTopic(string? topicId)
     {

@@ -92,8 +92,6 @@ internal abstract class RecoveryCodeDialog : Form
         PelriToTheme.ApplyImmersiveTitleBar(this);
     }
 
-    internal string RecoveryCodeText => _codeBox.Text;
-
     private void ApplyTheme(PelriToPalette palette)
     {
         BackColor = palette.CardBackground;

@@ -1,5 +1,3 @@
-namespace QuadaLix;
-
 internal interface IGlobalHotkeyRegistrar : IDisposable
 {
     event Action<int>? Pressed;

@@ -339,7 +339,7 @@ internal static class PelriToButtonTheme
     private static (bool ShowFocusCues, bool ShowAccelerators) KeyboardCues(Button button)
     {
         const int uisf_hideFocus = 0x0001, uisf_hideAccel = 0x0002;
-        int state = Environment.OSVersion.Platform == PlatformID.Win32NT ? (int)SendMessage(button.Handle, 0x00000129, 0, 0) : 0;
+        int state = OperatingSystem.IsWindows() ? (int)SendMessage(button.Handle, 0x00000129, 0, 0) : 0;
         return ((state & uisf_hideFocus) == 0, (state & uisf_hideAccel) == 0);
     }
 }

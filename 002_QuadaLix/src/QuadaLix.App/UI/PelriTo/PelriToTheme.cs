@@ -27,7 +27,7 @@ internal static class PelriToTheme
 
     internal static void ApplyImmersiveTitleBar(Form form)
     {
-        if (!OnWindows)
+        if (!OperatingSystem.IsWindows())
             return;
         var useDark = Current.IsDark ? 1 : 0;
         _ = DwmSetWindowAttribute(form.Handle, DwmwaUseImmersiveDarkMode, ref useDark, sizeof(int));
@@ -38,10 +38,8 @@ internal static class PelriToTheme
     /// </summary>
     internal static void ApplyNativeControlTheme(Control control, string darkTheme)
     {
-        if (OnWindows && control.IsHandleCreated)
+        if (OperatingSystem.IsWindows() && control.IsHandleCreated)
             _ = SetWindowTheme(control.Handle, control.BackColor.GetBrightness() < 0.5f ? darkTheme : "Explorer", null);
         control.Invalidate(true);
     }
-
-    private static bool OnWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
 }
