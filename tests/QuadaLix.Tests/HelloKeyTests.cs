@@ -37,6 +37,7 @@ public sealed class HelloKeyTests : IDisposable
     public async Task VaultKeyIsWrappedWithHelloUnlockedByItAndWrappedBackWithDpapi()
     {
         Environment.SetEnvironmentVariable("QUADALIX_HELLO", "usable");
+
         string code;
         using (var created = await TestVault.CreateAsync(_folder))
         {
