@@ -262,6 +262,16 @@ public sealed class BackupRestoreTests(BackupFixture fixture) : IClassFixture<Ba
             }
         }
 
+        // A promotion that fails, with a rollback that cannot finish, leaves the prior data for the next start.
+        using var cancel = new CancellationTokenSource();
+        using var target = await TestVault.CreateAsync(Path.Combine(fixture.Folder, $"failed-{Guid.NewGuid():N}"));
+        var keyBefore = File.ReadAllBytes(target.Paths.KeyPath);
+        var restore = new BackupRestoreService(target.Paths, target.Database, target.Keys, target.RecoveryCodes, NullLogger<BackupRestoreService>.Instance,
+            _ => long.MaxValue, phase => { if (phase == "after_promotion") { cancel.Cancel(); throw new IOException("validation failed"); } }, null, target.Gate);
+        await restore.PrepareAsync(fixture.Exported.DestinationPath, fixture.Code);
+        Assert.False((await Assert.ThrowsAsync<BackupRestoreApplyException>(() => restore.ApplyPreparedAfterShutdownAsync(cancel.Token))).RollbackCompleted);
+        Assert.Equal("rolled_back_interrupted_promotion", (await BackupRestoreService.RecoverInterruptedAsync(target.Paths)).Status);
+        Assert.Equal(keyBefore, File.ReadAllBytes(target.Paths.KeyPath));
     }
 
     [Fact]

@@ -81,6 +81,13 @@ public sealed class PeopleAccountsPagesTests : IDisposable
         Assert.Equal(("Person restored.", "&Delete"), (page.StatusText, page.DeleteRestoreButtonText));
         Assert.Null(Assert.Single(await _people.ListAsync()).DeletedAt);
         Assert.Equal(3, page.HistoryItemCount);
+
+        await page.DeleteOrRestoreForTestAsync();
+        var row = PelriToPageTheme.ControlsOfType<ListView>(page).First().Items[0];
+        Assert.Equal("Deleted", row.SubItems[2].Text);
+        row.Selected = false;
+        row.Selected = true;
+        Assert.Equal("&Restore", page.DeleteRestoreButtonText);
     });
 
     [Fact]
@@ -150,6 +157,11 @@ public sealed class PeopleAccountsPagesTests : IDisposable
         Assert.StartsWith("The secret does not meet the recommended security rules.", page.ValidationText);
         Assert.Equal(new[] { "Strength: Weak", "Use at least 16 characters.", "Use at least three character classes.", "Avoid common passwords." },
             page.StrengthText.Split([Environment.NewLine], StringSplitOptions.None));
+        Assert.False((await _secrets.GetStatusAsync(account.Id)).HasSecret);
+
+        page.TypeSecretForTest("plum-orbit-plum-orbit-plum-orbit", AccountSecretFormat.Passphrase);
+        await page.SaveSecretForTestAsync();
+        Assert.StartsWith("The secret does not meet the recommended security rules.", page.ValidationText);
         Assert.False((await _secrets.GetStatusAsync(account.Id)).HasSecret);
     });
 

@@ -138,6 +138,13 @@ public sealed class RecordPagesTests : IDisposable
         Assert.Equal("&Restore", page.DeleteRestoreButtonText);
         await page.DeleteOrRestoreForTestAsync();
         Assert.Equal(("&Delete", "Computer restored.", 4), (page.DeleteRestoreButtonText, page.StatusText, page.HistoryItemCount));
+
+        await page.DeleteOrRestoreForTestAsync();
+        var row = PelriToPageTheme.ControlsOfType<ListView>(page).First().Items[0];
+        Assert.Equal("Deleted", row.SubItems[2].Text);
+        row.Selected = false;
+        row.Selected = true;
+        await Until(() => page.DeleteRestoreButtonText == "&Restore");
     });
 
     [Fact]

@@ -429,17 +429,18 @@ internal sealed partial class PelriToComputersPage : UserControl, IPelriToThemed
             var result = await RunDatabaseAsync(token => _service.RestoreAsync(
                 new ComputerLifecycleCommand(computer.Id, VaultChangeOrigin.User), token));
             if (result.Succeeded) { SetStatusMessage("Computer restored."); await ReloadAsync(computer.Id); }
+            else ShowValidation(result.Errors);
             return;
         }
 
         if (!_confirmDelete(computer)) return;
         var deleted = await RunDatabaseAsync(token => _service.SoftDeleteAsync(
             new ComputerLifecycleCommand(computer.Id, VaultChangeOrigin.User), token));
-        if (!deleted.Succeeded) return;
+        if (!deleted.Succeeded) { ShowValidation(deleted.Errors); return; }
         SetStatusMessage("Computer deleted.");
         if (_showDeleted)
         {
-            await ShowComputerAsync(deleted.Value!);
+            await ReloadAsync(computer.Id);
         }
         else
         {

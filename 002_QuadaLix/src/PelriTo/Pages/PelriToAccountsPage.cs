@@ -583,13 +583,14 @@ internal sealed class PelriToAccountsPage : UserControl, IPelriToThemedPage
             var result = await RunDatabaseAsync(token => _service.RestoreAsync(
                 new AccountLifecycleCommand(account.Id, VaultChangeOrigin.User), token));
             if (result.Succeeded) { SetStatusMessage("Account restored."); await ReloadAsync(account.Id); }
+            else ShowValidation(result.Errors);
             return;
         }
 
         if (!_confirmDelete(account)) return;
         var deleted = await RunDatabaseAsync(token => _service.SoftDeleteAsync(
             new AccountLifecycleCommand(account.Id, VaultChangeOrigin.User), token));
-        if (!deleted.Succeeded) return;
+        if (!deleted.Succeeded) { ShowValidation(deleted.Errors); return; }
         SetStatusMessage("Account deleted.");
         if (_showDeleted)
         {

@@ -406,17 +406,18 @@ internal sealed class PelriToPeoplePage : UserControl, IPelriToThemedPage
             var result = await RunDatabaseAsync(token => _service.RestoreAsync(
                 new PersonLifecycleCommand(person.Id, VaultChangeOrigin.User), token));
             if (result.Succeeded) { SetStatusMessage("Person restored."); await ReloadAsync(person.Id); }
+            else ShowValidation(result.Errors);
             return;
         }
 
         if (!_confirmDelete(person)) return;
         var deleted = await RunDatabaseAsync(token => _service.SoftDeleteAsync(
             new PersonLifecycleCommand(person.Id, VaultChangeOrigin.User), token));
-        if (!deleted.Succeeded) return;
+        if (!deleted.Succeeded) { ShowValidation(deleted.Errors); return; }
         SetStatusMessage("Person deleted.");
         if (_showDeleted)
         {
-            await ShowPersonAsync(deleted.Value!);
+            await ReloadAsync(person.Id);
         }
         else
         {

@@ -397,6 +397,8 @@ internal sealed class PelriToSearchPanel : UserControl, IPelriToThemedPage
         _resultsList.Items.Clear();
         _resultStateLabel.Text = string.Empty;
         _resultsPanel.Visible = false;
+        _retryAction = null;
+        _retryButton.Visible = false;
         if (focusQuery)
             _queryTextBox.Focus();
     }

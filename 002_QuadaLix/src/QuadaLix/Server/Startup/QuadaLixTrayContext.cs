@@ -620,7 +620,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
             emptyMessage = "The vault is not available";
         }
 
-        if (_isExiting)
+        if (_isExiting || _picker is { IsDisposed: false })
         {
             return;
         }

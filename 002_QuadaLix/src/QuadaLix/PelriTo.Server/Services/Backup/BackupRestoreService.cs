@@ -283,7 +283,9 @@ public sealed class BackupRestoreService
                 {
                     cleanupException = rollbackCompleted
                         ? TryRetireTerminalWorkDirectory(prepared.WorkRoot, _paths.RestoreWorkRootPath, _logger, "rolled-back restore")
-                        : TryDeleteOwnedWorkDirectory(prepared.WorkRoot, _paths.RestoreWorkRootPath, _logger, "post-failure restore");
+                        : promotionStarted
+                            ? null
+                            : TryDeleteOwnedWorkDirectory(prepared.WorkRoot, _paths.RestoreWorkRootPath, _logger, "post-failure restore");
                     Volatile.Write(ref _pending, null);
                     releaseMaintenanceLease = true;
                 }

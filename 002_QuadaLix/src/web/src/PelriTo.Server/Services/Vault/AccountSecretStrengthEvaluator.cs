@@ -27,10 +27,10 @@ internal static class AccountSecretStrengthEvaluator
         var score = 0;
         var categoryCount = 0;
         var trimmed = value?.Trim() ?? string.Empty;
-        if (runes.Any(rune => char.IsLower((char)rune.Value))) categoryCount++;
-        if (runes.Any(rune => char.IsUpper((char)rune.Value))) categoryCount++;
-        if (runes.Any(rune => char.IsDigit((char)rune.Value))) categoryCount++;
-        if (runes.Any(rune => !char.IsLetterOrDigit((char)rune.Value) && !char.IsWhiteSpace((char)rune.Value))) categoryCount++;
+        if (runes.Any(rune => char.IsLower(rune.ToString(), 0))) categoryCount++;
+        if (runes.Any(rune => char.IsUpper(rune.ToString(), 0))) categoryCount++;
+        if (runes.Any(rune => char.IsDigit(rune.ToString(), 0))) categoryCount++;
+        if (runes.Any(rune => !char.IsLetterOrDigit(rune.ToString(), 0) && !char.IsWhiteSpace(rune.ToString(), 0))) categoryCount++;
         var lengthOk = runes.Length >= 16;
         if (lengthOk) score++; else guidance.Add("Use at least 16 characters.");
         var categoriesOk = categoryCount >= 3;
@@ -49,11 +49,14 @@ internal static class AccountSecretStrengthEvaluator
         var distinctWords = words.Distinct(StringComparer.OrdinalIgnoreCase).Count();
         var guidance = new List<string>();
         var score = 0;
-        if (words.Length >= 4 && distinctWords >= 4) score++; else guidance.Add("Use at least four distinct words.");
-        if (text.EnumerateRunes().Count() >= 16) score++; else guidance.Add("Use at least 16 characters.");
-        if (!IsObviousWordSequence(words)) score++; else guidance.Add("Avoid repeated words and obvious sequences.");
+        var wordsOk = words.Length >= 4 && distinctWords >= 4;
+        if (wordsOk) score++; else guidance.Add("Use at least four distinct words.");
+        var lengthOk = text.EnumerateRunes().Count() >= 16;
+        if (lengthOk) score++; else guidance.Add("Use at least 16 characters.");
+        var patternOk = !IsObviousWordSequence(words);
+        if (patternOk) score++; else guidance.Add("Avoid repeated words and obvious sequences.");
         if (words.Length >= 6) score++; else guidance.Add("Six or more words are preferred.");
-        return CreateAssessment(score, guidance, score >= 3);
+        return CreateAssessment(score, guidance, wordsOk && lengthOk && patternOk);
     }
 
     private static AccountSecretStrengthAssessment CreateAssessment(
