@@ -27,10 +27,10 @@ internal static class AccountSecretStrengthEvaluator
         var score = 0;
         var categoryCount = 0;
         var trimmed = value?.Trim() ?? string.Empty;
-        if (runes.Any(rune => char.IsLower(rune.ToString(), 0))) categoryCount++;
-        if (runes.Any(rune => char.IsUpper(rune.ToString(), 0))) categoryCount++;
-        if (runes.Any(rune => char.IsDigit(rune.ToString(), 0))) categoryCount++;
-        if (runes.Any(rune => !char.IsLetterOrDigit(rune.ToString(), 0) && !char.IsWhiteSpace(rune.ToString(), 0))) categoryCount++;
+        if (runes.Any(rune => char.IsLower((char)rune.Value))) categoryCount++;
+        if (runes.Any(rune => char.IsUpper((char)rune.Value))) categoryCount++;
+        if (runes.Any(rune => char.IsDigit((char)rune.Value))) categoryCount++;
+        if (runes.Any(rune => !char.IsLetterOrDigit((char)rune.Value) && !char.IsWhiteSpace((char)rune.Value))) categoryCount++;
         var lengthOk = runes.Length >= 16;
         if (lengthOk) score++; else guidance.Add("Use at least 16 characters.");
         var categoriesOk = categoryCount >= 3;
