@@ -294,7 +294,7 @@ internal static class BackupContainerV1
             var plaintextHash = incrementalHash.GetHashAndReset();
             BinaryPrimitives.WriteInt64LittleEndian(finalPlaintext.AsSpan(0, 8), totalLength);
             BinaryPrimitives.WriteUInt32LittleEndian(finalPlaintext.AsSpan(8, 4), sequence);
-            plaintextHash.CopyTo(finalPlaintext, NoncePrefixSize + 4);
+            plaintextHash.CopyTo(finalPlaintext, 12);
             var finalHeader = CreateRecordHeader(FinalRecord, sequence, finalPlaintext.Length);
             var finalNonce = CreateNonce(noncePrefix, uint.MaxValue);
             var finalAssociatedData = CreateAssociatedData(header, finalHeader);
@@ -424,10 +424,9 @@ internal static class BackupContainerV1
                         "The backup contains an unknown record type or invalid final record.");
                 }
 
-                var finalPlaintextLength = FinalPlaintextSize;
                 await ReadExactlyAsync(
                         source,
-                        ciphertextBuffer.AsMemory(0, finalPlaintextLength),
+                        ciphertextBuffer.AsMemory(0, FinalPlaintextSize),
                         "The backup final record is truncated.",
                         cancellationToken)
                     .ConfigureAwait(false);
@@ -442,12 +441,12 @@ internal static class BackupContainerV1
                     header,
                     recordHeader,
                     uint.MaxValue,
-                    ciphertextBuffer.AsSpan(0, finalPlaintextLength),
+                    ciphertextBuffer.AsSpan(0, FinalPlaintextSize),
                     tag,
-                    plaintextBuffer.AsSpan(0, finalPlaintextLength));
+                    plaintextBuffer.AsSpan(0, FinalPlaintextSize));
                 var claimedLength = BinaryPrimitives.ReadInt64LittleEndian(plaintextBuffer.AsSpan(0, 8));
                 var claimedRecordCount = BinaryPrimitives.ReadUInt32LittleEndian(plaintextBuffer.AsSpan(8, 4));
-                var claimedHash = plaintextBuffer.AsSpan(NoncePrefixSize + 4, KeySize);
+                var claimedHash = plaintextBuffer.AsSpan(12, KeySize);
                 var actualHash = incrementalHash.GetHashAndReset();
                 if (claimedLength != totalLength ||
                     claimedRecordCount != expectedSequence ||
@@ -630,7 +629,7 @@ internal static class BackupContainerV1
     private static void ValidatePassphrase(string passphrase)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(passphrase);
-        if (Encoding.UTF8.GetByteCount(passphrase) > 1024)
+        if (Encoding.UTF8.GetByteCount(passphrase) > RecoveryCodeProtector.MaximumUtf8ByteCount)
         {
             throw new ArgumentException(
                 "The recovery code exceeds the v1 UTF-8 length limit.",
