@@ -42,7 +42,7 @@ internal sealed class MeetingService : IMeetingService
         }
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        using var transaction = (SqliteTransaction)connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
 
         var active = await _meetings.GetActiveAsync(connection, transaction, cancellationToken);
         if (active is not null)
@@ -91,7 +91,7 @@ internal sealed class MeetingService : IMeetingService
         }
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        using var transaction = (SqliteTransaction)connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
 
         var current = await LoadAggregateAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
@@ -168,7 +168,7 @@ internal sealed class MeetingService : IMeetingService
         }
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        using var transaction = (SqliteTransaction)connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
 
         var current = await LoadAggregateAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
@@ -258,7 +258,7 @@ internal sealed class MeetingService : IMeetingService
         }
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        using var transaction = (SqliteTransaction)connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
 
         var current = await LoadAggregateAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
@@ -342,7 +342,7 @@ internal sealed class MeetingService : IMeetingService
         }
 
         await using var connection = await _vaultDatabase.OpenReadyConnectionAsync(cancellationToken);
-        using var transaction = (SqliteTransaction)connection.BeginTransaction();
+        using var transaction = connection.BeginTransaction();
 
         var current = await _meetings.GetAsync(connection, transaction, command.Id, cancellationToken);
         if (current is null)
