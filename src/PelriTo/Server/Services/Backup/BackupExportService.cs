@@ -53,7 +53,7 @@ public sealed class BackupExportService
         if (IsForbiddenDestination(folder) || !_vaultDatabase.Snapshot.Ready) return DailyAutoBackupOutcome.Skipped;
         var machineToken = SanitizeMachineToken(Environment.MachineName);
         string[] existing;
-        try { existing = ListMocbackupFileNames(folder); }
+        try { existing = ListMvbackupFileNames(folder); }
         catch (Exception error) { _logger.LogWarning(error, "PelriTo could not read automatic backups in the confirmed folder."); return DailyAutoBackupOutcome.Skipped; }
         if (!DailyAutoBackup.IsDue(existing, machineToken, now) || _maintenanceGate.IsActive) return DailyAutoBackupOutcome.Skipped;
         var path = Path.Combine(folder, FormatAutoBackupFileName(Environment.MachineName, now));
@@ -532,22 +532,22 @@ public sealed class BackupExportService
         return anyValid ? new string(chars) : "Unknown";
     }
 
-    private static string[] ListMocbackupFileNames(string folder)
+    private static string[] ListMvbackupFileNames(string folder)
     {
         if (!Directory.Exists(folder)) return Array.Empty<string>();
         var paths = Directory.GetFiles(folder, "*.mvbackup");
         var names = new List<string>(paths.Length);
         for (var i = 0; i < paths.Length; i++)
         {
-            var n = Path.GetFileName(paths[i]);
-            if (!string.IsNullOrWhiteSpace(n)) names.Add(n);
+            var name = Path.GetFileName(paths[i]);
+            if (!string.IsNullOrWhiteSpace(name)) names.Add(name);
         }
         return names.ToArray();
     }
 
     private void PruneThisMachineAutoBackups(string folder, string machineToken)
     {
-        var names = ListMocbackupFileNames(folder);
+        var names = ListMvbackupFileNames(folder);
         var toDelete = DailyAutoBackup.FilesToDelete(names, machineToken, keepCount: 7);
         for (var i = 0; i < toDelete.Count; i++)
         {
