@@ -95,10 +95,10 @@ public sealed class BackupExportService
         ArgumentException.ThrowIfNullOrWhiteSpace(passphrase);
 
         destinationPath = Path.GetFullPath(destinationPath);
-        if (!string.Equals(Path.GetExtension(destinationPath), ".mvbackup", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetExtension(destinationPath), DailyAutoBackup.FileExtension, StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException("Portable backups must use the .mvbackup file extension.", nameof(destinationPath));
         if (IsForbiddenDestination(destinationPath))
-            throw new InvalidOperationException("Choose a backup destination outside the QuadaLix data and work folders.");
+            throw new InvalidOperationException(BackupDestinationGuard.ForbiddenMessage);
 
         var destinationDirectory = Path.GetDirectoryName(destinationPath)
             ?? throw new ArgumentException("The backup destination has no parent directory.", nameof(destinationPath));
@@ -442,7 +442,7 @@ public sealed class BackupExportService
                 var (actualSize, actualSha) = await HashEntryAsync(entry, cancellationToken);
                 if (actualSize != descriptor.Size || !string.Equals(actualSha, descriptor.Sha256, StringComparison.Ordinal))
                     throw new InvalidOperationException("The backup payload checksum does not match: " + descriptor.Path);
-                if (string.Equals(descriptor.Path, "keys/vault.key", StringComparison.Ordinal) && actualSize != 32)
+                if (string.Equals(descriptor.Path, "keys/vault.key", StringComparison.Ordinal) && actualSize != VaultKeyService.VaultKeyByteCount)
                     throw new InvalidOperationException("The portable Vault key does not have the required size.");
                 seen++;
             }
@@ -510,10 +510,10 @@ public sealed class BackupExportService
     /// Timestamped automatic-backup name with the local date and time.
     /// </summary>
     internal static string FormatAutoBackupFileName(string machineName, DateTime timestamp) =>
-        $"QuadaLix_AutoBackup_{SanitizeMachineToken(machineName)}_{timestamp:yyyy-MM-dd_HHmmss}{".mvbackup"}";
+        $"QuadaLix_AutoBackup_{SanitizeMachineToken(machineName)}_{timestamp:yyyy-MM-dd_HHmmss}{DailyAutoBackup.FileExtension}";
 
     internal static string FormatBackupFileName(string machineName, DateTime timestamp) =>
-        $"QuadaLix_Backup_{SanitizeMachineToken(machineName)}_{timestamp:yyyy-MM-dd_HHmmss}{".mvbackup"}";
+        $"QuadaLix_Backup_{SanitizeMachineToken(machineName)}_{timestamp:yyyy-MM-dd_HHmmss}{DailyAutoBackup.FileExtension}";
 
     /// <summary>
     /// Invalid filename characters become '_'; empty or fully invalid names become "Unknown".
@@ -548,7 +548,7 @@ public sealed class BackupExportService
     private void PruneThisMachineAutoBackups(string folder, string machineToken)
     {
         var names = ListMvbackupFileNames(folder);
-        var toDelete = DailyAutoBackup.FilesToDelete(names, machineToken, keepCount: 7);
+        var toDelete = DailyAutoBackup.FilesToDelete(names, machineToken, keepCount: DailyAutoBackup.KeepCount);
         for (var i = 0; i < toDelete.Count; i++)
         {
             var path = Path.Combine(folder, toDelete[i]);

@@ -99,7 +99,7 @@ public sealed class BackupRestoreService
         sourcePath = Path.GetFullPath(sourcePath);
         if (!File.Exists(sourcePath))
             throw new FileNotFoundException("The selected PelriTo backup does not exist.", sourcePath);
-        if (!string.Equals(Path.GetExtension(sourcePath), ".mvbackup", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetExtension(sourcePath), DailyAutoBackup.FileExtension, StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException("Portable restores require a .mvbackup file.", nameof(sourcePath));
         cancellationToken.ThrowIfCancellationRequested();
         var maintenanceLease = _maintenanceGate.Enter(
@@ -548,9 +548,9 @@ public sealed class BackupRestoreService
 
                 if (string.Equals(descriptor.Path, "keys/vault.key", StringComparison.Ordinal))
                 {
-                    portableKey = await ReadEntryBytesAsync(entry, 32, cancellationToken);
+                    portableKey = await ReadEntryBytesAsync(entry, VaultKeyService.VaultKeyByteCount, cancellationToken);
                     VerifyContent(descriptor, portableKey.Length, Convert.ToHexString(SHA256.HashData(portableKey)));
-                    if (portableKey.Length != 32)
+                    if (portableKey.Length != VaultKeyService.VaultKeyByteCount)
                         throw new InvalidOperationException("The portable Vault key does not have the required size.");
                     continue;
                 }
