@@ -286,7 +286,7 @@ internal sealed class VaultDatabase : IDisposable
                 Volatile.Write(ref _hasInitializedSuccessfully, 1);
                 _logger.LogInformation(
                     "Encrypted Vault initialized. DatabasePath={VaultDatabasePath} KeyProtection={KeyProtection} SchemaVersion={SchemaVersion} Cipher={Cipher} CreatedKey={CreatedKey}",
-                    DatabasePath, "dpapi_current_user",
+                    DatabasePath, DpapiVaultKeyProtector.CurrentUserProtectionName,
                     snapshot.SchemaVersion, snapshot.Cipher, key.Created);
 
                 return snapshot;
@@ -903,7 +903,7 @@ internal sealed class VaultDatabase : IDisposable
     }
 
     private static bool IsHelloLockedProtection(string protection)
-        => string.Equals(protection, "hello_keycredential_v1", StringComparison.Ordinal);
+        => string.Equals(protection, HelloVaultKeyProtector.HelloProtectionName, StringComparison.Ordinal);
     private static bool IsLockedStatus(string status)
         => string.Equals(status, LockedStatus, StringComparison.Ordinal);
 

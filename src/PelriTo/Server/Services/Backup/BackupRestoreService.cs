@@ -668,7 +668,7 @@ public sealed class BackupRestoreService
         var metadata = await _vaultKeyService.ReadEnvelopeMetadataAsync(cancellationToken);
         return string.Equals(
             metadata.Protection,
-            "hello_keycredential_v1",
+            HelloVaultKeyProtector.HelloProtectionName,
             StringComparison.Ordinal);
     }
 
