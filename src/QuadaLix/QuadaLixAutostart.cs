@@ -4,14 +4,14 @@ using Microsoft.Win32;
 namespace QuadaLix;
 
 /// <summary>
-/// Apply <c>Settings.StartWithWindows</c> to autostart — P4 argument/command policy plus P5 product store.
+/// Apply <c>Settings.StartWithWindows</c> to autostart — argument/command policy plus product store.
 /// </summary>
 internal static class QuadaLixAutostart
 {
     internal const string RunValueName = "QuadaLix";
     internal const string RunSubKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
-    /// <summary>Canonical tray-only command for <paramref name="executablePath"/> (P2).</summary>
+    /// <summary>Canonical tray-only command for <paramref name="executablePath"/>.</summary>
     internal static string FormatTrayCommand(string executablePath)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(executablePath);
@@ -19,8 +19,8 @@ internal static class QuadaLixAutostart
     }
 
     /// <summary>
-    /// Pure settings remediation (P4): write or delete autostart only — never licensing, Always*, or library.
-    /// <paramref name="store"/> is the Program-owned autostart peer (P5) — never construct HKCU paths here.
+    /// Pure settings remediation: write or delete autostart only — never licensing, Always*, or library.
+    /// <paramref name="store"/> is the Program-owned autostart peer — never construct HKCU paths here.
     /// </summary>
     internal static void Apply(
         IQuadaLixAutostartStore store,
@@ -37,7 +37,7 @@ internal static class QuadaLixAutostart
 
     /// <summary>
     /// Product-row factory for Program.cs — the only sanctioned construction of
-    /// <see cref="QuadaLixHkcuRunAutostartStore"/> in product runtime (P5 compile-seam).
+    /// <see cref="QuadaLixHkcuRunAutostartStore"/> in product runtime.
     /// </summary>
     internal static IQuadaLixAutostartStore CreateProductStore()
     {
@@ -46,7 +46,7 @@ internal static class QuadaLixAutostart
 }
 
 /// <summary>
-/// No-op autostart peer — validates the executable path but writes nothing (P5).
+/// No-op autostart peer — validates the executable path but writes nothing.
 /// </summary>
 internal sealed class QuadaLixNoOpAutostartStore : IQuadaLixAutostartStore
 {
@@ -61,7 +61,7 @@ internal sealed class QuadaLixNoOpAutostartStore : IQuadaLixAutostartStore
 }
 
 /// <summary>
-/// HKCU <c>Run\QuadaLix</c> for autostart only — one value at one compiled path (P5).
+/// HKCU <c>Run\QuadaLix</c> for autostart only — one value at one compiled path.
 /// Hive and subkey are fixed inside this type by the default constructor; tests attach
 /// another <see cref="RegistryKey"/> through a non-product constructor.
 /// </summary>

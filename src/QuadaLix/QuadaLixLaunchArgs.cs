@@ -1,7 +1,7 @@
 namespace QuadaLix;
 
 /// <summary>
-/// Pure autostart argument detection — one canonical token, case-insensitive (P2).
+/// Pure autostart argument detection — one canonical token, case-insensitive.
 /// Program.cs consumes the result at the runtime seam instead of <c>--tray</c> literals in window code.
 /// </summary>
 internal static class QuadaLixLaunchArgs
