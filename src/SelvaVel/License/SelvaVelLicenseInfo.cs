@@ -9,7 +9,7 @@ using System.Security.Cryptography;
 namespace SelvaVel.License;
 
 /// <summary>
-/// Hash / decode / verify SelvaVel product license blobs (Spec §4.4, §5.1, §7 — P2).
+/// Hash / decode / verify SelvaVel product license blobs.
 ///
 /// Stored state and reminder gating live in <see cref="SelvaVelLicenseSession"/>.
 /// </summary>
@@ -39,7 +39,7 @@ internal static class SelvaVelLicenseInfo
     internal const string FirstInstallUtcValueName = "FirstInstallUtc";
     internal const string LastNagLocalDayValueName = "LastNagLocalDay";
 
-    /// <summary>Spec §4 surface wording — properties migrated 1:1 (not full-suite rename).</summary>
+    /// <summary>Surface wording — properties migrated 1:1 (not full-suite rename).</summary>
     internal const string CoversSentence = "One license covers SelvaVel, PelriTo, and QuadaLix.";
     /// <summary>Second paragraph only; caption owns the product heading. Product name is never composed into this constant.</summary>
     internal const string DialogBody =
@@ -296,7 +296,7 @@ internal static class SelvaVelLicenseInfo
         return intro + Environment.NewLine + Environment.NewLine + statusLine;
     }
 
-    /// <summary>Local calendar day for human dialog text (E-52 / Q-3).</summary>
+    /// <summary>Local calendar day for human dialog text.</summary>
     internal static string FormatPaidThroughDate(ulong expiresUnix, TimeZoneInfo? zone = null)
     {
         zone ??= TimeZoneInfo.Local;
@@ -435,7 +435,7 @@ internal static class SelvaVelLicenseInfo
     }
 }
 
-/// <summary>Positional result after <see cref="SelvaVelLicenseInfo.Verify"/> (P2).</summary>
+/// <summary>Positional result after <see cref="SelvaVelLicenseInfo.Verify"/>.</summary>
 internal readonly struct SelvaVelLicenseFields(ulong issuedUnix, ulong expiresUnix)
 {
     internal ulong IssuedUnix { get; } = issuedUnix;

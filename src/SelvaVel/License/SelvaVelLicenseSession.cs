@@ -29,7 +29,7 @@ internal sealed class MemoryLicenseStore : ISelvaVelLicenseStore
 }
 
 /// <summary>
-/// Product license peer (P4) — one per <see cref="ISelvaVelLicenseStore"/> owner.
+/// Product license peer — one per <see cref="ISelvaVelLicenseStore"/> owner.
 /// Tests construct the same type deps-down.
 /// </summary>
 internal sealed class SelvaVelLicenseSession

@@ -3,7 +3,7 @@ using Microsoft.Win32;
 
 namespace SelvaVel.License;
 
-/// <summary>Named strings under this product's compiled license hive (E-8 — P3).</summary>
+/// <summary>Named strings under this product's compiled license hive.</summary>
 internal interface ISelvaVelLicenseStore
 {
     string? Read(string name);
@@ -11,7 +11,7 @@ internal interface ISelvaVelLicenseStore
 }
 
 /// <summary>
-/// HKCU value bag for SelvaVel only — no enumerate / copy-all API (E-8).
+/// HKCU value bag for SelvaVel only — no enumerate / copy-all API.
 /// Hive and subkey are decided at compile time inside <see cref="Production"/>; tests attach other participants.
 /// </summary>
 internal sealed class RegistryLicenseStore : ISelvaVelLicenseStore
