@@ -65,7 +65,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
     private ToolStripMenuItem? _trayBackupItem;
     private ToolStripMenuItem? _trayRestoreItem;
 
-    internal const string AutostartRunValueName = "QuadaLix";
+    internal const string ProductTitle = "QuadaLix";
 
     public QuadaLixTrayContext()
         : this(clipboard: null, hotkeyRegistrar: null, showWindow: true)
@@ -105,7 +105,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
 
         if (!string.IsNullOrWhiteSpace(recovery.Warning))
         {
-            MessageBox.Show(recovery.Warning, AutostartRunValueName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(recovery.Warning, ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
         Task.Run(() => _vaultDatabase.InitializeAsync()).GetAwaiter().GetResult();
@@ -144,7 +144,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
 
         _notifyIcon = new NotifyIcon
         {
-            Text = AutostartRunValueName,
+            Text = ProductTitle,
             Icon = appIcon,
             Visible = true,
             ContextMenuStrip = menu
@@ -388,7 +388,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
             ApplyCurrentHelloCard();
             if (!_form.IsDisposed)
             {
-                MessageBox.Show(_form, exception.Message, AutostartRunValueName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(_form, exception.Message, ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
         finally
@@ -487,7 +487,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
             var chosen = Path.GetFullPath(dialog.SelectedPath);
             if (_backupExportService.IsForbiddenDestination(chosen))
             {
-                MessageBox.Show(_form, "Choose a backup destination outside the QuadaLix data and work folders.", AutostartRunValueName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(_form, "Choose a backup destination outside the QuadaLix data and work folders.", ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 
@@ -501,7 +501,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
         }
         catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException)
         {
-            MessageBox.Show(_form, "Choose a backup destination outside the QuadaLix data and work folders.", AutostartRunValueName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(_form, "Choose a backup destination outside the QuadaLix data and work folders.", ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
 
@@ -774,7 +774,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
             {
                 if (CanApplyDashboardRefresh(_isExiting, _form.IsDisposed, _form.IsHandleCreated, cancellationToken.IsCancellationRequested))
                 {
-                    _notifyIcon.Text = AutostartRunValueName;
+                    _notifyIcon.Text = ProductTitle;
                 }
             }
             finally
@@ -806,10 +806,10 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
     private string BuildNotifyText(VaultHealthSnapshot snapshot)
     {
         var text = snapshot.Ready
-            ? AutostartRunValueName
+            ? ProductTitle
             : string.Equals(snapshot.Status, "locked", StringComparison.Ordinal)
                 ? "QuadaLix locked"
-                : AutostartRunValueName;
+                : ProductTitle;
         return text.Length <= 63 ? text : text[..63];
     }
 
@@ -877,7 +877,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
     {
         if (!_form.IsDisposed)
         {
-            MessageBox.Show(_form, message, AutostartRunValueName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(_form, message, ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
 
@@ -1104,7 +1104,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
             var snapshot = await _vaultDatabase.CreateNewVaultAsync();
             if (!snapshot.Ready)
             {
-                MessageBox.Show(_form, snapshot.Warning ?? "The vault could not be created.", AutostartRunValueName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(_form, snapshot.Warning ?? "The vault could not be created.", ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 _form.SetSetupBusy(false);
                 return;
             }
@@ -1139,7 +1139,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
         {
             _logger.LogWarning(exception, "QuadaLix could not create the vault during setup.");
             _form.SetSetupBusy(false);
-            MessageBox.Show(_form, exception.Message, AutostartRunValueName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(_form, exception.Message, ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
 
@@ -1168,7 +1168,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
             _logger.LogWarning(exception, "QuadaLix could not wrap the vault with Windows Hello during setup.");
             if (!_form.IsDisposed)
             {
-                MessageBox.Show(_form, exception.Message, AutostartRunValueName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(_form, exception.Message, ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
     }
@@ -1189,7 +1189,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
         var destination = BackupDestinationGuard.Resolve(_preferences.BackupDestinationPath);
         if (_backupExportService.IsForbiddenDestination(destination))
         {
-            MessageBox.Show(_form, "Choose a backup destination outside the QuadaLix data and work folders.", AutostartRunValueName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(_form, "Choose a backup destination outside the QuadaLix data and work folders.", ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
@@ -1220,7 +1220,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
         {
             _logger.LogWarning(exception, "QuadaLix could not write the first vault backup.");
             _form.SetSetupBusy(false);
-            MessageBox.Show(_form, "The first backup was not created." + Environment.NewLine + Environment.NewLine + exception.Message, AutostartRunValueName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(_form, "The first backup was not created." + Environment.NewLine + Environment.NewLine + exception.Message, ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         finally
         {
@@ -1483,7 +1483,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
         try
         {
             var result = await Task.Run(() => _backupExportService.ExportUsingStoredRecoveryCodeAsync(destinationPath, overwrite));
-            MessageBox.Show(_form, $"Encrypted backup created:{Environment.NewLine}{result.DestinationPath}{Environment.NewLine}{Environment.NewLine}This backup uses your recovery code.", AutostartRunValueName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(_form, $"Encrypted backup created:{Environment.NewLine}{result.DestinationPath}{Environment.NewLine}{Environment.NewLine}This backup uses your recovery code.", ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch (MaintenanceOperationInProgressException)
         {
@@ -1491,7 +1491,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
         }
         catch (Exception exception)
         {
-            MessageBox.Show(_form, "Failed to create the encrypted backup." + Environment.NewLine + Environment.NewLine + exception.Message, AutostartRunValueName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(_form, "Failed to create the encrypted backup." + Environment.NewLine + Environment.NewLine + exception.Message, ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         finally
         {
