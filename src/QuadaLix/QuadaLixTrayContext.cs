@@ -273,7 +273,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
             try
             {
                 var envelope = await _vaultKeyService.ReadEnvelopeMetadataAsync();
-                helloEnvelope = string.Equals(envelope.Protection, "hello_keycredential_v1", StringComparison.Ordinal);
+                helloEnvelope = string.Equals(envelope.Protection, HelloVaultKeyProtector.HelloProtectionName, StringComparison.Ordinal);
             }
             catch (VaultKeyException)
             {
@@ -538,7 +538,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
 
     private void OpenWindowsHelloSettings()
     {
-        TryRunShellAction(() => Process.Start(new ProcessStartInfo { FileName = "ms-settings:signinoptions", UseShellExecute = true }));
+        TryRunShellAction(() => Process.Start(new ProcessStartInfo { FileName = PelriToHelloProtectionCard.WindowsHelloSettingsUri, UseShellExecute = true }));
     }
 
     private void SaveResumeState(PelriToDestination? destination, IReadOnlyDictionary<PelriToDestination, long> selectedRecords)
@@ -807,7 +807,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
     {
         var text = snapshot.Ready
             ? ProductTitle
-            : string.Equals(snapshot.Status, "locked", StringComparison.Ordinal)
+            : string.Equals(snapshot.Status, VaultDatabase.LockedStatus, StringComparison.Ordinal)
                 ? "QuadaLix locked"
                 : ProductTitle;
         return text.Length <= 63 ? text : text[..63];
@@ -892,7 +892,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
 
     private bool IsVaultLocked()
     {
-        return string.Equals(_vaultDatabase.Snapshot.Status, "locked", StringComparison.Ordinal);
+        return string.Equals(_vaultDatabase.Snapshot.Status, VaultDatabase.LockedStatus, StringComparison.Ordinal);
     }
 
     private void SyncLockedSurface()
