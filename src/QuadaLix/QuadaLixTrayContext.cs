@@ -1642,8 +1642,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
 
     private static void RestartCurrentExecutable()
     {
-        var executablePath = Application.ExecutablePath;
-        Process.Start(QuadaLixSingleInstance.CreateRestoreRestartStartInfo(executablePath));
+        Process.Start(QuadaLixSingleInstance.CreateRestoreRestartStartInfo(Application.ExecutablePath));
     }
 
     private void RebuildSearchIndex()
