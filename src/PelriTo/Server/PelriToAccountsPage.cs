@@ -187,10 +187,10 @@ internal sealed class PelriToAccountsPage : UserControl, IPelriToThemedPage
         _urlTextBox = PelriToPageLayout.CreateTextBox("Account URL");
         _purposeTextBox = PelriToPageLayout.CreateTextBox("Account purpose");
         _secretTextBox = PelriToPageLayout.CreateTextBox("Account secret");
-        _accountTitleTextBox.MaxLength = 200;
-        _loginTextBox.MaxLength = 200;
-        _urlTextBox.MaxLength = 2048;
-        _purposeTextBox.MaxLength = 200;
+        _accountTitleTextBox.MaxLength = VaultModelValidator.ShortTextMaxLength;
+        _loginTextBox.MaxLength = VaultModelValidator.ShortTextMaxLength;
+        _urlTextBox.MaxLength = VaultModelValidator.AccountUrlMaxLength;
+        _purposeTextBox.MaxLength = VaultModelValidator.ShortTextMaxLength;
         _secretTextBox.MaxLength = 4096;
         _secretTextBox.UseSystemPasswordChar = true;
         _secretTextBox.TextChanged += (_, _) => OnSecretTextChanged();

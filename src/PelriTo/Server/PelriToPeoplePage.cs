@@ -136,8 +136,8 @@ internal sealed class PelriToPeoplePage : UserControl, IPelriToThemedPage
         _roleLabel = PelriToPageLayout.CreateFieldLabel("R&ole");
         _nameTextBox = PelriToPageLayout.CreateTextBox("Person name");
         _roleTextBox = PelriToPageLayout.CreateTextBox("Person role");
-        _nameTextBox.MaxLength = 200;
-        _roleTextBox.MaxLength = 200;
+        _nameTextBox.MaxLength = VaultModelValidator.ShortTextMaxLength;
+        _roleTextBox.MaxLength = VaultModelValidator.ShortTextMaxLength;
         _validationLabel = new Label
         {
             AutoSize = true,
