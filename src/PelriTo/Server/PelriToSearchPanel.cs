@@ -339,7 +339,7 @@ internal sealed class PelriToSearchPanel : UserControl, IPelriToThemedPage
         {
             0 => "No matching records.",
             1 => "1 matching record.",
-            50 => "Showing first 50 matches.",
+            SearchIndexService.MaxResults => "Showing first 50 matches.",
             _ => $"{results.Count} matching records."
         };
         _resultsPanel.Visible = true;
