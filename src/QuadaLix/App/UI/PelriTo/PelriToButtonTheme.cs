@@ -33,13 +33,9 @@ internal static class PelriToButtonTheme
 
     public static void ApplyAction(Button button, PelriToPalette palette, bool isPrimary)
     {
-        Color background = palette.ToggleBackground;
-        Color foreground = palette.ToggleForeground;
-        Color border = palette.ToggleBorder;
-
-        button.BackColor = background;
-        button.ForeColor = button.Enabled ? foreground : palette.DisabledForeground;
-        button.FlatAppearance.BorderColor = border;
+        button.BackColor = palette.ToggleBackground;
+        button.ForeColor = button.Enabled ? palette.ToggleForeground : palette.DisabledForeground;
+        button.FlatAppearance.BorderColor = palette.ToggleBorder;
         button.FlatAppearance.MouseDownBackColor = palette.TogglePressedBackground;
         button.FlatAppearance.MouseOverBackColor = palette.ToggleHoverBackground;
         PaintOwnFace(button, palette, selected: false);
