@@ -171,7 +171,7 @@ internal sealed partial class PelriToTasksPage : UserControl, IPelriToThemedPage
         _statusFieldLabel = PelriToPageLayout.CreateFieldLabel("&Status");
         _dueDateLabel = PelriToPageLayout.CreateFieldLabel("D&ue date");
         _taskTitleTextBox = PelriToPageLayout.CreateTextBox("Task title");
-        _taskTitleTextBox.MaxLength = 200;
+        _taskTitleTextBox.MaxLength = VaultModelValidator.ShortTextMaxLength;
         _detailsTextBox = PelriToPageLayout.CreateTextBox("Task details");
         _detailsTextBox.Multiline = true;
         _detailsTextBox.AcceptsReturn = true;
