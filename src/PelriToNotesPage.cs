@@ -161,7 +161,7 @@ internal sealed partial class PelriToNotesPage : UserControl, IPelriToThemedPage
         _noteTitleLabel = PelriToPageLayout.CreateFieldLabel("&Title");
         _bodyLabel = PelriToPageLayout.CreateFieldLabel("Note &text");
         _noteTitleTextBox = PelriToPageLayout.CreateTextBox("Note title");
-        _noteTitleTextBox.MaxLength = 200;
+        _noteTitleTextBox.MaxLength = VaultModelValidator.ShortTextMaxLength;
         _bodyTextBox = PelriToPageLayout.CreateTextBox("Note text");
         _bodyTextBox.Multiline = true;
         _bodyTextBox.AcceptsReturn = true;

@@ -159,8 +159,8 @@ internal sealed partial class PelriToComputersPage : UserControl, IPelriToThemed
         _purposeLabel = PelriToPageLayout.CreateFieldLabel("&Purpose");
         _hostTextBox = PelriToPageLayout.CreateTextBox("Computer host");
         _purposeTextBox = PelriToPageLayout.CreateTextBox("Computer purpose");
-        _hostTextBox.MaxLength = 200;
-        _purposeTextBox.MaxLength = 200;
+        _hostTextBox.MaxLength = VaultModelValidator.ShortTextMaxLength;
+        _purposeTextBox.MaxLength = VaultModelValidator.ShortTextMaxLength;
         _validationLabel = new Label
         {
             AutoSize = true,

@@ -170,7 +170,7 @@ internal sealed partial class PelriToMeetingsPage : UserControl, IPelriToThemedP
         _stopLabel = PelriToPageLayout.CreateFieldLabel("Sto&p");
         _detailsLabel = PelriToPageLayout.CreateFieldLabel("&Details / Transcript");
         _meetingTitleTextBox = PelriToPageLayout.CreateTextBox("Meeting title");
-        _meetingTitleTextBox.MaxLength = 200;
+        _meetingTitleTextBox.MaxLength = VaultModelValidator.ShortTextMaxLength;
         _meetingTitleTextBox.TextChanged += (_, _) =>
         {
             if (!_suppressAutomaticTitleTracking)
