@@ -487,7 +487,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
             var chosen = Path.GetFullPath(dialog.SelectedPath);
             if (_backupExportService.IsForbiddenDestination(chosen))
             {
-                MessageBox.Show(_form, "Choose a backup destination outside the QuadaLix data and work folders.", ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(_form, BackupDestinationGuard.ForbiddenMessage, ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 
@@ -501,7 +501,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
         }
         catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException)
         {
-            MessageBox.Show(_form, "Choose a backup destination outside the QuadaLix data and work folders.", ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(_form, BackupDestinationGuard.ForbiddenMessage, ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
 
@@ -1189,7 +1189,7 @@ internal sealed class QuadaLixTrayContext : ApplicationContext
         var destination = BackupDestinationGuard.Resolve(_preferences.BackupDestinationPath);
         if (_backupExportService.IsForbiddenDestination(destination))
         {
-            MessageBox.Show(_form, "Choose a backup destination outside the QuadaLix data and work folders.", ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(_form, BackupDestinationGuard.ForbiddenMessage, ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
