@@ -1,13 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.Logging;
-using PelriTo.Server.Models.Vault;
-using SystemConsole = System.Console;
-using DrawingColor = System.Drawing.Color;
-using DrawingRectangle = System.Drawing.Rectangle;
-using WinForms = System.Windows.Forms;
-
 internal enum PelriToDestination
 {
     Notes,
