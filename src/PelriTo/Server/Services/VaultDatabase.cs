@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 namespace PelriTo.Server.Services;
 
 /// <summary>
-/// Owns the encrypted SQLCipher Vault connection, schema, key envelope, and
+/// Owns the encrypted SQLite3 Multiple Ciphers Vault connection, schema, key envelope, and
 /// status transitions. Callers must not bypass this class with an ad hoc
 /// SQLite connection or a second key retrieval path.
 /// </summary>
